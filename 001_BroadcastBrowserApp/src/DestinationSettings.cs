@@ -1,0 +1,18 @@
+using System.Text.Json.Serialization;
+using BroadcastBrowser.Core;
+
+namespace BroadcastBrowser.App;
+
+public sealed record DestinationSettings(
+    string Name, string DeviceId, string ModeId, bool ExternalKey,
+    AlphaMode Alpha, ScaleMode Scale, string? ColorHex = null,
+    KeyingMode? Keying = null, int AlphaLumaThreshold = 16,
+    ResampleFilter Filter = ResampleFilter.Lanczos,
+    string? AudioDeviceId = null,
+    string? AudioDeviceName = null)
+{
+    /// <summary>Falls back to the ExternalKey flag when no keying mode is
+    /// stored.</summary>
+    [JsonIgnore]
+    public KeyingMode EffectiveKeying => Keying ?? (ExternalKey ? KeyingMode.ExternalKey : KeyingMode.None);
+}
