@@ -28,6 +28,7 @@ using UiApplication = System.Windows.Application;
 namespace BroadcastBrowser.App;
 public partial class MainWindow:Window, System.Windows.Markup.IComponentConnector {
 sealed partial class dd {
+public MainWindow agy;public Destination destination;
 internal bool MatchesConfiguredMode(VideoMode m)=>m.Id==destination.Configuration.ModeId;
 /// <summary>
 /// After the route is cleared, the tabs, interaction state and output status are rebuilt so the UI
@@ -235,4 +236,8 @@ internal bool MenuOffersRemoveBackground()=>tab.ContextMenu?.IsOpen==true&&ks(ta
 /// </summary>
 internal bool HasBackgroundColor(){using VideoFrame frame=tab.AcquireFrame();int offset=(150*frame.Width+350)*4;return frame.Pixels[offset]==30&&frame.Pixels[offset+1]==20&&frame.Pixels[offset+2]==10;}
 internal bool IsMenuOpen()=>tab.ContextMenu?.IsOpen==true;}
+/// <summary>
+/// The headers of a menu's own items, in order; separators and nested items are left out.
+/// </summary>
+static string[] ks(ContextMenu menu)=>menu.Items.OfType<MenuItem>().Select(item=>item.Header?.ToString()??"").ToArray();
 }

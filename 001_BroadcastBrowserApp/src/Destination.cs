@@ -120,7 +120,7 @@ public sealed class Destination
     }
     private static OutputSettings ProcessingSettings(DestinationSettings settings, VideoMode mode)
         => new(mode, settings.EffectiveKeying is KeyingMode.External,
-            settings.EffectiveKeying == KeyingMode.None && !settings.DeviceId.StartsWith("zenvarex:", StringComparison.Ordinal) ? AlphaMode.Ignore : settings.Alpha,
+            settings.EffectiveKeying == KeyingMode.Off && !settings.DeviceId.StartsWith("zenvarex:", StringComparison.Ordinal) ? AlphaMode.Opaque : settings.Alpha,
             settings.EffectiveKeying, settings.AlphaLumaThreshold,
             settings.Filter);
 

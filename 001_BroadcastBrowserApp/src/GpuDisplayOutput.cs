@@ -66,7 +66,7 @@ public sealed class GpuDisplayOutput : IVideoOutput, IVideoOutputStopNotificatio
                 // Four bytes per pixel to match Bgr32; checked so a huge width throws instead of
                 // wrapping.
                 int stride = checked(mode.Width * 4);
-                cache = Resampling.CreateCache(settings, mode.Width, mode.Height, stride, AlphaMode.Off);
+                cache = Resampling.CreateCache(settings, mode.Width, mode.Height, stride, AlphaMode.Opaque);
                 WriteableBitmap bitmap = new(mode.Width, mode.Height, 96, 96, PixelFormats.Bgr32, null);
                 Image image = new() { Source = bitmap, Stretch = Stretch.Fill };
                 // Nearest-neighbour keeps the bitmap pixel-exact if WPF scaling differs from the

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using BroadcastBrowser.Core;
 using BroadcastBrowser.Graphics;
 using Zenvarex.Transport;
+using AlphaMode = BroadcastBrowser.Core.AlphaMode;
 
 namespace BroadcastBrowser.App
 {
@@ -30,14 +31,15 @@ namespace BroadcastBrowser.App
             string workspace = File.ReadAllText(ShowSettings.FilePath);
             if (AutoSaveWorkspaceOnExit.IsChecked != original) throw new InvalidOperationException("Autosave checkbox did not restore its preference.");
             AutoSaveWorkspaceOnExit.IsChecked = !original;
-            await SavePreferencesAsync();
+            await SaveAutoSavePreferenceAsync();
             AutoSaveWorkspaceOnExit.IsChecked = original;
-            await SavePreferencesAsync();
+            await SaveAutoSavePreferenceAsync();
             if (File.ReadAllText(ShowSettings.FilePath) != workspace) throw new InvalidOperationException("Changing autosave must not save or change the workspace file.");
             log.Add("PASS Autosave checkbox persists immediately without saving the workspace.");
 
             SelectOutputsTab();
-            Shot(this, "autosave-outputs.png");
+            var shots = new ScreenshotCapture { directory = BrowserApplication.SmokeTestDirectory, window = this };
+            shots.SaveScreenshot(this, "autosave-outputs.png");
 
             var mode = new VideoMode("test", "1080p30", 1920, 1080, 1, 30);
             var gpu = new OutputDevice("test:gpu", "GPU display (test descriptor)", "gpu", new[] { mode });
@@ -63,8 +65,8 @@ namespace BroadcastBrowser.App
             if (legacy.AlphaLumaThreshold != 16 || migratedAlphaLuma != alphaLuma)
                 throw new InvalidOperationException("AlphaLuma threshold default or persistence failed.");
             log.Add("PASS AlphaLuma threshold defaults to 16 for legacy workspaces and custom values persist.");
-            var lanczos = legacy with { Filter = ResampleFilter.Lanczos3 };
-            if (legacy.Filter != ResampleFilter.Bilinear || JsonSerializer.Deserialize<DestinationSettings>(JsonSerializer.Serialize(lanczos))! != lanczos)
+            var lanczos = legacy with { Filter = ResampleFilter.HighQualityCubic };
+            if (legacy.Filter != ResampleFilter.CpuNearestNeighbor || JsonSerializer.Deserialize<DestinationSettings>(JsonSerializer.Serialize(lanczos))! != lanczos)
                 throw new InvalidOperationException("Legacy or saved resampling filter did not restore.");
             log.Add("PASS Legacy workspaces retain CPU scaling and GPU resampling settings round-trip.");
 
@@ -72,12 +74,12 @@ namespace BroadcastBrowser.App
             // checked later against the 7680x4320 mode.
             var capabilities = new ResamplingCapabilities(4096, new Dictionary<ResampleFilter, string>
             {
-                [ResampleFilter.Lanczos3] = "Unavailable on test GPU"
+                [ResampleFilter.HighQualityCubic] = "Unavailable on test GPU"
             });
             // This window starts on the GPU device with keying off and Pixel scaling; it is kept
             // open for the dimming checks further down.
             var setup = new OutputSetupWindow(new[] { gpu, keyed, monitor },
-                new DestinationSettings("Display", gpu.Id, mode.Id, false, AlphaMode.Disabled, ScaleMode.Pixel), null, capabilities, null);
+                new DestinationSettings("Display", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native), null, capabilities, null);
             // Save follows the license policy for the "gpu" kind, so the check holds whether or
             // not a license is present.
             if (Descendants<Button>(setup).Single(b => b.IsDefault).IsEnabled != OutputLicensePolicy.Allows("gpu"))
@@ -124,7 +126,7 @@ namespace BroadcastBrowser.App
             // and must be missing from the list, and "Output 1" being taken leads to the suggested
             // name "Output 2".
             var availableSetup = new OutputSetupWindow(new[] { gpu, keyed, monitor }, null, null, capabilities,
-                new[] { new DestinationSettings("Output 1", gpu.Id, mode.Id, false, AlphaMode.Disabled, ScaleMode.Pixel) });
+                new[] { new DestinationSettings("Output 1", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native) });
             var newDeviceSelector = Descendants<ComboBox>(availableSetup).Single(c => c.SelectedItem is OutputDevice);
             if (newDeviceSelector.Items.Cast<OutputDevice>().Any(d => d.Id == gpu.Id) || Descendants<TextBox>(availableSetup).Single(c => AutomationProperties.GetName(c) == "Destination name").Text != "Output 2")
                 throw new InvalidOperationException("Adding must exclude assigned devices and suggest a unique name.");
@@ -141,15 +143,15 @@ namespace BroadcastBrowser.App
             setup.Show();
             try
             {
-                Shot(setup, "disabled-output-options.png");
+                shots.SaveScreenshot(setup, "disabled-output-options.png");
                 var device = Descendants<ComboBox>(setup).Single(c => c.SelectedItem is ComboBoxItem selection && selection.Tag is KeyingMode);
                 var filter = Descendants<ComboBox>(setup).Single(c => AutomationProperties.GetName(c) == "Resampling filter");
                 ComboBoxItem filterItem(ResampleFilter value) => filter.Items.Cast<ComboBoxItem>().Single(i => (ResampleFilter)i.Tag == value);
                 // Unsupported filters stay listed but disabled and dimmed to at most 0.4 opacity;
                 // Bilinear must stay usable as the fallback.
-                if (filterItem(ResampleFilter.Lanczos3).IsEnabled || filterItem(ResampleFilter.Lanczos3).Opacity > 0.4 || !filterItem(ResampleFilter.Mitchell).IsEnabled || !filterItem(ResampleFilter.Bilinear).IsEnabled)
+                if (filterItem(ResampleFilter.HighQualityCubic).IsEnabled || filterItem(ResampleFilter.HighQualityCubic).Opacity > 0.4 || !filterItem(ResampleFilter.Cubic).IsEnabled || !filterItem(ResampleFilter.CpuNearestNeighbor).IsEnabled)
                     throw new InvalidOperationException("Unsupported GPU resampling options must remain visible but disabled.");
-                filter.SelectedItem = filterItem(ResampleFilter.Mitchell);
+                filter.SelectedItem = filterItem(ResampleFilter.Cubic);
                 var oversized = new VideoMode("large", "8K test format", 7680, 4320, 1, 30);
                 var largeGpu = gpu with { Modes = new[] { mode, oversized } };
                 // Adding the 8K mode through a refresh, not a new window, checks that the Mitchell
@@ -159,12 +161,12 @@ namespace BroadcastBrowser.App
                 // 7680x4320 exceeds the 4096 bitmap limit, so GPU filters such as Mitchell must
                 // disable while Bilinear stays available.
                 refreshModeSelector.SelectedItem = oversized;
-                if (filterItem(ResampleFilter.Mitchell).IsEnabled || !filterItem(ResampleFilter.Bilinear).IsEnabled)
+                if (filterItem(ResampleFilter.Cubic).IsEnabled || !filterItem(ResampleFilter.CpuNearestNeighbor).IsEnabled)
                     throw new InvalidOperationException("GPU bitmap limits must disable filters for oversized output formats.");
                 refreshModeSelector.SelectedItem = mode;
                 // Going back to 1080p must re-enable Mitchell and keep it selected rather than
                 // falling back to another filter.
-                if (!filterItem(ResampleFilter.Mitchell).IsEnabled || ((ComboBoxItem)filter.SelectedItem).Tag is not ResampleFilter selectedFilter || selectedFilter != ResampleFilter.Mitchell)
+                if (!filterItem(ResampleFilter.Cubic).IsEnabled || ((ComboBoxItem)filter.SelectedItem).Tag is not ResampleFilter selectedFilter || selectedFilter != ResampleFilter.Cubic)
                     throw new InvalidOperationException("Resampling selection must survive device refresh and re-enable for supported formats.");
                 log.Add("PASS Resampling options respect hardware support and raster limits, and retain selection during discovery.");
                 var alphaSelector = Descendants<ComboBox>(setup).Single(c => c.SelectedItem is AlphaMode);
@@ -182,7 +184,7 @@ namespace BroadcastBrowser.App
                 if (!thresholdInput.IsEnabled || alphaSelector.IsEnabled)
                     throw new InvalidOperationException("AlphaLuma must enable only its threshold.");
                 thresholdInput.Text = "24";
-                Shot(setup, "alphaluma-options.png");
+                shots.SaveScreenshot(setup, "alphaluma-options.png");
                 // A refresh that only renames the GPU must keep the typed threshold of 24 and the
                 // AlphaLuma choice.
                 setup.UpdateDevices(new[] { gpu with { Name = "Refreshed GPU" }, keyed, monitor }, "");
@@ -199,13 +201,13 @@ namespace BroadcastBrowser.App
                 device.SelectedItem = item(KeyingMode.Internal);
                 // Internal keying must switch alpha to a non-disabled mode so the key actually
                 // carries transparency.
-                if (!alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem == AlphaMode.Disabled)
+                if (!alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem == AlphaMode.Opaque)
                     throw new InvalidOperationException("Internal keying must enable usable alpha.");
                 // Premultiplied is picked here so the next steps can show Off forcing Disabled
                 // while the chosen mode is remembered for re-enabling.
                 alphaSelector.SelectedItem = AlphaMode.Premultiplied;
                 device.SelectedItem = item(KeyingMode.Off);
-                if (alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem != AlphaMode.Disabled)
+                if (alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem != AlphaMode.Opaque)
                     throw new InvalidOperationException("Off must show disabled opaque alpha.");
                 device.SelectedItem = item(KeyingMode.External);
                 if (!alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem != AlphaMode.Premultiplied)
@@ -219,12 +221,12 @@ namespace BroadcastBrowser.App
                 deviceSelector.SelectedItem = monitor;
                 if (item(KeyingMode.Internal).IsEnabled || item(KeyingMode.External).IsEnabled || alphaSelector.IsEnabled)
                     throw new InvalidOperationException("Monitor keying options must be unavailable.");
-                Shot(setup, "disabled-monitor-alpha.png");
+                shots.SaveScreenshot(setup, "disabled-monitor-alpha.png");
                 // The device is looked up by Id because the refresh replaced the keyed record with
                 // a renamed copy.
                 deviceSelector.SelectedItem = deviceSelector.Items.Cast<OutputDevice>().Single(d => d.Id == keyed.Id);
                 device.SelectedItem = item(KeyingMode.Internal);
-                Shot(setup, "internal-keying-options.png");
+                shots.SaveScreenshot(setup, "internal-keying-options.png");
                 // Removing both external support and the keying mode list simulates a format
                 // losing key support while the dialog is open.
                 setup.UpdateDevices(new[] { gpu, keyed with { SupportsExternalKey = false, KeyingModeIds = Array.Empty<string>() }, monitor }, "Format no longer supports keying");

@@ -158,6 +158,67 @@ public partial class MainWindow
         Close();
     }
 
+    /// <summary>
+    /// Self-check of the workspace: saving with backups, export, import, backup recovery, and an
+    /// update restart that a failed save cancels and that otherwise waits for the preference save
+    /// and for outputs and browsers to be released. Passed checks go to progress.txt; result.txt is
+    /// written when the window closes, or at once when a check fails.
+    /// </summary>
+    private async Task RunWorkspaceSmokeTestAsync()
+    {
+        string directory = BrowserApplication.SmokeTestDirectory;
+        WorkspaceTestLog testLog = new() { log = new(), directory = directory, window = this };
+        UpdateRestartState state = new() { testLog = testLog, releasePreference = new(TaskCreationOptions.RunContinuationsAsynchronously) };
+        try
+        {
+            await WaitForAsync(testLog.TabsReady);
+            testLog.Check(await SaveWorkspaceAsync() && ShowSettings.Load()!.Tabs.Count == tabs.Count, "Workspace saves every open tab");
+            string export = Path.Combine(directory, "exported-workspace.json");
+            await WriteWorkspaceExportAsync(export);
+            testLog.Check(ShowSettings.Load(export)!.Tabs.Select(t => t.Address).SequenceEqual(tabs.Select(t => t.Address)), "Export writes a loadable copy of the workspace");
+            state.extraId = AddTab(Sample("welcome.html")).Id;
+            testLog.Check(await SaveWorkspaceAsync() && state.WorkspaceHasExtraTab(ShowSettings.FilePath)
+                && Directory.GetFiles(SettingsStorage.BackupDirectory, "Workspace-*.json").Length > 0, "Saving a changed workspace keeps the previous one as a backup");
+            // Applied directly, as ImportWorkspaceAsync does once the operator confirms.
+            await ApplyWorkspaceAsync(ShowSettings.Load(export)!);
+            await WaitForAsync(testLog.TabsReadyAfterReload);
+            testLog.Check(tabs.All(state.IsNotExtraTab) && !state.WorkspaceHasExtraTab(ShowSettings.FilePath), "Import replaces the open workspace");
+            string backup = Directory.GetFiles(SettingsStorage.BackupDirectory, "Workspace-*.json").Order().Last(state.WorkspaceHasExtraTab);
+            await ApplyWorkspaceAsync(ShowSettings.Load(backup)!);
+            await WaitForAsync(testLog.TabsReadyAfterRestore);
+            testLog.Check(tabs.Any(state.IsExtraTab) && destinations.All(d => d.Output is null), "Recovering the replaced workspace from its backup restores its tabs with outputs stopped");
+            await destinations[0].StartAsync();
+            // A workspace file held open makes the exit save fail, which must cancel the update.
+            using (new FileStream(ShowSettings.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                pendingUpdateRestart = () => throw new InvalidOperationException("Update started without a saved workspace.");
+                Close();
+                await WaitForAsync(testLog.IsNotShuttingDown);
+            }
+            await WaitForAsync(testLog.TabsReadyAfterClose);
+            testLog.Check(pendingUpdateRestart is null && destinations[0].Output is not null && Status.Text.StartsWith("Update canceled", StringComparison.Ordinal),
+                "A failed exit save cancels the update restart and keeps outputs and tabs running");
+            // Closing the extra tab is left unsaved; with autosave turned off it must not reach the file.
+            CloseTab(tabs.Single(state.IsExtraTab));
+            state.beforeClose = File.ReadAllText(ShowSettings.FilePath);
+            preferenceSave = state.DisableAutoSaveAsync();
+            pendingUpdateRestart = state.OnUpdaterStarting;
+            Closed += state.OnClosed;
+            Close();
+            // Had the shutdown not waited for the preference save, autosave would still be on, so
+            // the workspace would have been saved and the updater started by now.
+            await Task.Delay(500);
+            state.waitedForPreference = shuttingDown && !state.updaterStarted;
+            state.releasePreference.SetResult();
+        }
+        catch (Exception ex)
+        {
+            testLog.log.Add("FAIL " + ex);
+            File.WriteAllLines(Path.Combine(directory, "result.txt"), testLog.log);
+            Close();
+        }
+    }
+
     private static string PageLoadErrorDescription(CefSharp.CefErrorCode code, string detail)
     {
         return code switch

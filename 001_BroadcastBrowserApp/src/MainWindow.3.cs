@@ -223,7 +223,7 @@ public partial class MainWindow
                 if (BrowserApplication.SmokeTestWorkspace) await RunWorkspaceSmokeTestAsync();
                 else if (BrowserApplication.SmokeTestAudio) await RunAudioSmokeTestAsync(smokeDirectory);
                 else if (BrowserApplication.SmokeTestSession) await RunSessionRestoreSmokeTestAsync();
-                else if (BrowserApplication.SmokeTestResampling) await RunResamplingSmokeTestAsync(smokeDirectory);
+                else if (BrowserApplication.SmokeTestResampling) await RunOutputScalingAcceptance(smokeDirectory);
                 else await RunSmokeTestAsync(smokeDirectory);
             }
         }

@@ -146,7 +146,7 @@ public partial class MainWindow : Window
             var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             var b = new Button { Content = (pageLoadErrors.ContainsKey(tab) ? "⚠ " : "") + ShortTitle(tab), Background = Brushes.Transparent, ToolTip = tab.Title + "\n" + tab.Address + "\nDrag the title to reorder tabs" + (pageLoadErrors.TryGetValue(tab, out var tabError) ? "\n" + tabError : ""), MinWidth = 100, Height = 30, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0,0,6,0) };
             // Clicking the tab that is already selected reloads it instead of reselecting it.
-            b.Click += (_,_) => { if (ReferenceEquals(selected, tab)) Reload(); else SelectTab(tab); }; EnableTabDrag(b, tab); row.Children.Add(b);
+            b.Click += (_,e) => { if (ReferenceEquals(selected, tab)) Reload_Click(b, e); else SelectTab(tab); }; EnableTabDrag(b, tab); row.Children.Add(b);
             foreach (var d in destinations)
             {
                 bool assigned = d.Route.ProgramTabId == tab.Id; // solid = assigned; outline = available
@@ -158,9 +158,8 @@ public partial class MainWindow : Window
                     ToolTip = $"{d.Route.Name} · {(assigned ? "Assigned" : "Route this tab")} · {(d.Output is null ? "Stopped" : "Started")}" };
                 System.Windows.Automation.AutomationProperties.SetName(sc, $"Route {ShortTitle(tab)} to {d.Route.Name}");
                 System.Windows.Automation.AutomationProperties.SetItemStatus(sc, assigned ? "Assigned" : "Unassigned");
-                // The route is changed under its SyncRoot, because other code reads ProgramTabId
-                // under the same lock.
-                sc.Click += (_, _) => { lock (d.Route.SyncRoot) d.Route.ProgramTabId = tab.Id; RenderLayerStack(load: true); SelectTab(tab); }; row.Children.Add(sc);
+                // Take refuses a tab that has not rendered yet; its message is shown as the status.
+                sc.Click += (_, _) => { try { d.Route.Take(tab); } catch (InvalidOperationException error) { Status.Text = error.Message; return; } UpdateOutputStatus(); SelectTab(tab); }; row.Children.Add(sc);
             }
             var mute = new System.Windows.Controls.Primitives.ToggleButton
             {
@@ -180,7 +179,7 @@ public partial class MainWindow : Window
             // in assistive technology — speakers alone are ambiguous to screen readers.
             System.Windows.Automation.AutomationProperties.SetName(mute, "Mute " + ShortTitle(tab));
             // The strip is rebuilt so the icon, background and tooltip match the new mute state.
-            mute.Click += (_, _) => { tab.AudioMuted = !tab.AudioMuted; BuildTabs(); StatusMessage(tab.AudioMuted ? "Muted tab on every output." : "Unmuted tab on every output."); };
+            mute.Click += (_, _) => { tab.AudioMuted = !tab.AudioMuted; BuildTabs(); Status.Text = tab.AudioMuted ? "Muted tab on every output." : "Unmuted tab on every output."; };
             SourceVolumePopup.Attach(mute, tab.Audio, BuildTabs);
             row.Children.Add(mute);
             var close = new Button { Content = "×", Width = 26, Height = 26, Padding = new Thickness(0), Margin = new Thickness(6,2,0,2), Background = Brushes.Transparent, ToolTip = "Close tab" };

@@ -18,11 +18,10 @@ namespace BroadcastBrowser.App;
 public partial class MainWindow
 {
     /// <summary>
-    /// Runs on the UI thread as async void, so any exception escaping here would crash the
-    /// dispatcher; the catch below records it as a FAIL line instead, and the finally always writes
-    /// the log and closes the window.
+    /// Runs on the UI thread; the catch below records any exception as a FAIL line, and the
+    /// finally always writes the log and closes the window.
     /// </summary>
-    private async void RunSmokeTest(string directory)
+    private async Task RunSmokeTestAsync(string directory)
     {
         Directory.CreateDirectory(directory);
         var log = new List<string>();
@@ -44,17 +43,17 @@ public partial class MainWindow
                     "Missing Blackmagic driver is informational, not a discovery failure");
                 Assert(devices.Any(d => d.ProviderId == "preview"),
                     "Software outputs remain available without Blackmagic drivers");
-                // The NDI output is built with a factory that always throws, so Open faults just
+                // The NDI output is built with a factory that always throws, so Start faults just
                 // as a missing runtime would. The check then confirms discovery still lists both
                 // NDI and preview devices.
                 var ndiMode = NdiOutputProvider.Modes.First(m => m.Id == "720p30");
                 using (var missingNdi = new NdiOutput(() => throw new InvalidOperationException("NDI runtime not found (simulated).")))
                 {
                     Exception? ndiFailure = null;
-                    // Open runs on a worker thread so the UI thread stays free while the failure
+                    // Start runs on a worker thread so the UI thread stays free while the failure
                     // surfaces; the exception is caught and checked rather than left to end the
                     // run.
-                    try { await Task.Run(() => missingNdi.Open(ndiMode)); }
+                    try { await Task.Run(new MissingNdiState { missingNdi = missingNdi, ndiMode = ndiMode }.StartMissingNdi); }
                     catch (Exception exception) { ndiFailure = exception; }
                     Assert(ndiFailure?.Message.Contains("NDI runtime not found", StringComparison.Ordinal) == true,
                         "Missing NDI runtime faults only the requested NDI output");
@@ -186,16 +185,17 @@ public partial class MainWindow
             await Task.WhenAll(one.StartAsync(), two.StartAsync());
             Assert(one.Output != null && two.Output != null,
                 "Two outputs start simultaneously with different formats");
-            // Waits for more than two frames on each output. The second also needs no pending
-            // reconfigure, so its 720p path has settled before routing checks.
+            // Waits for more than two frames on each output. The second must also not be busy, so
+            // its 720p path has settled before routing checks.
             await WaitForAsync(() => one.Output!.Statistics.Frames > 2
-                && two.Output!.Statistics.Frames > 2 && !two.ReconfigureRequested);
+                && two.Output!.Statistics.Frames > 2 && !two.Busy);
             Assert(one.Route.ProgramTabId == clock.Id && two.Route.ProgramTabId == clock.Id,
                 "One tab feeds both running outputs");
 
             var closingTab = AddTab(Sample("welcome.html"));
+            var closing = new OutputTestState { closingTab = closingTab };
             await WaitForAsync(() => closingTab.Address.EndsWith("welcome.html", StringComparison.OrdinalIgnoreCase)
-                && closingTab.Source != null);
+                && closing.IsClosingTabReady());
             // Both destinations are pointed at the tab that is about to close, to prove closing
             // clears every route to it while the output sessions keep running.
             one.Route.RestoreSource(closingTab);
@@ -218,14 +218,14 @@ public partial class MainWindow
             var probe = Resampling.Probe();
             // The GPU filter section only runs when the probe reports no reason it is unavailable;
             // otherwise the skip and its reason are logged.
-            if (probe.UnavailableReason(ResampleFilter.NvidiaLanczos, 0, 0) == null)
+            if (probe.UnavailableReason(ResampleFilter.HighQualityCubic, 0, 0) == null)
             {
                 var running = one.Output;
                 var config = two.Configuration;
                 var priorSession = two.Output;
                 // A filter change must keep the same session object. Reference equality on Output
                 // is the check, not merely being non-null.
-                await two.ReconfigureAsync(config with { Filter = ResampleFilter.NvidiaLanczos });
+                await two.ReconfigureAsync(config with { Filter = ResampleFilter.HighQualityCubic });
                 Assert(two.Output == priorSession && one.Output == running
                     && two.Route.ProgramTabId == clock.Id,
                     "Filter change preserves both running sessions and routing");
@@ -243,7 +243,7 @@ public partial class MainWindow
             else
             {
                 log.Add("SKIP Hardware resampling: " + probe.UnavailableReason(
-                    ResampleFilter.NvidiaLanczos, 0, 0));
+                    ResampleFilter.HighQualityCubic, 0, 0));
             }
 
             var selectedBefore = selected;
@@ -290,7 +290,7 @@ public partial class MainWindow
                 "Device removal stops output and disables Start");
             Assert(one.Route.ProgramTabId == clock.Id && two.Output != null,
                 "Removal preserves routes and other running outputs");
-            await one.UpdateDeviceAsync(connected, providers.First(p => p.ProviderId == connected.ProviderId));
+            await one.UpdateDeviceAsync(connected, providers.First(p => p.Id == connected.ProviderId));
             UpdateOutputStatus();
             Assert(one.Available && one.Error == null && one.Output == null
                 && powerButtons[one].IsEnabled,
@@ -306,7 +306,7 @@ public partial class MainWindow
             Assert(renamed.Text == "Unsaved output name"
                 && Descendants<ComboBox>(setup).Any(c => c.SelectedItem is OutputDevice v && v.Name == one.Device!.Name)
                 && Descendants<ComboBox>(setup).Any(c => c.SelectedItem is VideoMode v
-                    && v.Id == one.Configuration.BroadcastMode.Id),
+                    && v.Id == one.Configuration.ModeId),
                 "Open setup preserves unsaved name, device and format across removal and reconnection");
             setup.Close();
             // Restarts the device timer now that the synthetic removal and reconnection are done.
@@ -318,7 +318,7 @@ public partial class MainWindow
 
             // Frame sequence numbers advancing show the program tab still paints while it is not
             // visible: behind another tab, under the Outputs view, and while minimised.
-            uint sequence;
+            long sequence;
             using (var frame = clock.AcquireFrame())
             {
                 sequence = frame.Sequence;
@@ -483,7 +483,7 @@ public partial class MainWindow
                 gpu.Route.Take(clock);
                 await gpu.StartAsync();
                 Assert(gpu.Output != null, $"GPU fullscreen starts: {gpu.Error}");
-                await WaitForAsync(() => gpu.Output?.Statistics.Presented == true);
+                await WaitForAsync(() => gpu.Output?.Statistics.Frames > 0);
                 var window = Application.Current.Windows.Cast<Window>()
                     .Single(candidate => candidate.Title.EndsWith("— fullscreen output (Esc stops)"));
                 var origin = window.PointToScreen(new Point(0, 0));

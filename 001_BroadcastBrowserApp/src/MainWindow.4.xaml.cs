@@ -36,7 +36,7 @@ public partial class MainWindow : Window {
             DockPanel heading = new();
             var delete = OutputIconButton("\uE74D", "Stop and remove this output");
             AutomationProperties.SetName(delete, "Remove output " + destination.Route.Name);
-            delete.Click += async (_, _) => await RunActionAsync(() => RemoveOutputAsync(destination), "Could not remove output");
+            delete.Click += async (_, _) => await RunUiOperationAsync(() => RemoveOutputAsync(destination), "Could not remove output");
             DockPanel.SetDock(delete, Dock.Right);
             heading.Children.Add(delete);
             outputManagement.Add(delete);
@@ -57,16 +57,16 @@ public partial class MainWindow : Window {
             var power = OutputIconButton("\uE768", "Start output");
             powerButtons.Add(destination, power);
             buttons.Children.Add(power);
-            power.Click += async (_, _) => await RunActionAsync(() => ToggleOutputAsync(destination, power), "Output control failed");
+            power.Click += async (_, _) => await RunUiOperationAsync(() => ToggleOutputAsync(destination, power), "Output control failed");
             Button clear = new() { Content = "Clear", ToolTip = "Send transparent black (black for opaque outputs) and silence" };
             buttons.Children.Add(clear);
-            clear.Click += async (_, _) => await RunActionAsync(() => destination.ClearAsync(), "Clear failed");
+            clear.Click += new dd { agy = this, destination = destination }.OnClearRouteClick;
             StackPanel configure = new() { Orientation = System.Windows.Controls.Orientation.Horizontal };
             configure.Children.Add(new TextBlock { Text = "\uE713", FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 16, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
             configure.Children.Add(new TextBlock { Text = "Configure", VerticalAlignment = VerticalAlignment.Center });
             Button changeDevice = new() { Content = configure, ToolTip = "Configure this output" };
             AutomationProperties.SetName(changeDevice, "Configure output " + destination.Route.Name);
-            changeDevice.Click += async (_, _) => await RunActionAsync(() => EditOutputAsync(destination), "Could not open output setup");
+            changeDevice.Click += async (_, _) => await RunUiOperationAsync(() => EditOutputAsync(destination), "Could not open output setup");
             buttons.Children.Add(changeDevice);
             outputManagement.Add(changeDevice);
             OutputCards.Children.Add(new Border { Background = ThemeBrush("PanelBrush"), CornerRadius = new CornerRadius(8), Padding = new Thickness(16), Margin = new Thickness(0, 0, 16, 16), Child = details });
@@ -151,7 +151,7 @@ public partial class MainWindow : Window {
             // the device list is not replaced mid-operation.
             await deviceRefresh;
             await DiscoverAsync();
-            var dialog = new OutputSetupWindow(devices, target?.Configuration, discoveryMessage, configurations: destinations.Where(d => d != target).Select(d => d.Configuration)) { Owner = this };
+            var dialog = new OutputSetupWindow(devices, target?.Configuration, discoveryMessage, otherOutputs: destinations.Where(d => d != target).Select(d => d.Configuration)) { Owner = this };
             setupDialog = dialog;
             var save = dialog.ShowDialog() == true;
             setupDialog = null;
@@ -349,7 +349,7 @@ public partial class MainWindow : Window {
             DarkPage.IsChecked = false;
         if (sender == DarkPage && DarkPage.IsChecked == true)
             LightPage.IsChecked = false;
-        selected!.SetAppearance(TransparentPage.IsChecked == true, LightPage.IsChecked == true ? PageColorMode.Light : DarkPage.IsChecked == true ? PageColorMode.Dark : PageColorMode.Unforced);
+        selected!.SetAppearance(TransparentPage.IsChecked == true, LightPage.IsChecked == true ? PageColorMode.Light : DarkPage.IsChecked == true ? PageColorMode.Dark : PageColorMode.Default);
     }
     
     private void Viewport_Changed(object s, SelectionChangedEventArgs e) {

@@ -10,7 +10,7 @@ namespace BroadcastBrowser.App;
 
 public partial class MainWindow : Window
 {
-    private async Task Window_Loaded(object sender, RoutedEventArgs e)
+    private async Task InitializeAsync()
     {
         try { preferences = AppPreferences.Load(); }
         catch (Exception exception) { Status.Text = "Could not load preferences: " + exception.Message; }
@@ -73,10 +73,10 @@ public partial class MainWindow : Window
             await SaveWorkspaceAsync();
             await CheckOutputPreferencesAsync(log);
             var capabilities = Resampling.Probe();
-            Check(capabilities.UnavailableReason(ResampleFilter.Bicubic, 0, 0) is null,
+            Check(capabilities.UnavailableReason(ResampleFilter.HighQualityCubic, 0, 0) is null,
                 "Hardware high-quality bicubic available: " + capabilities.AdapterName);
             Configure([
-                new("Filtered", "preview:1", "720p30", false, AlphaMode.Premultiplied, ScaleMode.Stretch, null, null, 16, ResampleFilter.Bicubic),
+                new("Filtered", "preview:1", "720p30", false, AlphaMode.Premultiplied, ScaleMode.Stretch, null, null, 16, ResampleFilter.HighQualityCubic),
                 new("Direct", "preview:2", "1080p30", false, AlphaMode.Premultiplied, ScaleMode.Stretch, null, null, 16)]);
             foreach (var destination in destinations) destination.Route.Take(browser);
             await Task.WhenAll(destinations.Select(d => d.StartAsync()));
@@ -86,10 +86,10 @@ public partial class MainWindow : Window
             await WaitForAsync(() => filtered.Output?.Statistics.Error == null);
             Check(filtered.Output!.Statistics.Error == null, "Live Chromium frames scale from 1080p to 720p through Direct2D");
             await SaveWorkspaceAsync();
-            Check(ShowSettings.Load()!.Outputs[0].Filter == ResampleFilter.Bicubic, "Workspace saves the selected filter");
+            Check(ShowSettings.Load()!.Outputs[0].Filter == ResampleFilter.HighQualityCubic, "Workspace saves the selected filter");
             var beforeDirect = direct.Output;
             var beforeFiltered = filtered.Output;
-            await filtered.ReconfigureAsync(filtered.Configuration with { Filter = ResampleFilter.Bilinear });
+            await filtered.ReconfigureAsync(filtered.Configuration with { Filter = ResampleFilter.CpuNearestNeighbor });
             // A filter change must reconfigure in place: the same output objects and program route
             // stay, not fresh ones.
             Check(filtered.Output == beforeFiltered && direct.Output == beforeDirect && filtered.Route.ProgramTabId == browser.Id,

@@ -30,15 +30,15 @@ public partial class MainWindow : Window
       secondSession,
       firstSession,
       new DestinationSettings("Extra",
-        "preview:3", "720p30", false, Core.AlphaMode.Ignore, Core.ScaleMode.Stretch)]);
+        "preview:3", "720p30", false, Core.AlphaMode.Opaque, Core.ScaleMode.Stretch)]);
     check(destinations[0] == two && destinations[1] == one && one.Output == firstOutput && two.Output == secondOutput,
       "Adding and reordering outputs preserves existing sessions and destinations");
     var extra = destinations[2];
     check(extra.Output is null && extra.Route.ProgramTabId is null,
       "Added output starts stopped and unassigned");
     await extra.StartAsync();
-    await ApplyConfigurationAsync([firstSession with { Name = "Renamed", Scale = Core.ScaleMode.Crop }, secondSession]);
-    check(extra.Output is null && one.Output == firstOutput && two.Output == secondOutput && one.Route.Name == "Renamed" && one.Route.Scale == Core.ScaleMode.Crop,
+    await ApplyConfigurationAsync([firstSession with { Name = "Renamed", Scale = Core.ScaleMode.Fill }, secondSession]);
+    check(extra.Output is null && one.Output == firstOutput && two.Output == secondOutput && one.Route.Name == "Renamed" && one.Route.Scale == Core.ScaleMode.Fill,
       "Removing an output stops only it; rename and scaling apply without restarting others");
     await ApplyConfigurationAsync([firstSession, secondSession with { ModeId = "1080p30" }]);
     check(two.Output is null && two.Route.ProgramTabId == clock.Id && one.Output == firstOutput,
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
       var actualThumbnailPixels = new byte[thumbnailImage.PixelWidth * thumbnailImage.PixelHeight * 4];
       thumbnailImage.CopyPixels(actualThumbnailPixels, thumbnailImage.PixelWidth * 4, 0);
       new Core.CpuFrameProcessor().Render(pattern, expected, mode.Width, mode.Height, mode.Width * 4,
-        scale, Core.AlphaMode.BlackBackground);
+        scale, Core.AlphaMode.Opaque);
       bool matches = true;
       for (int y = 0; y < thumbnailImage.PixelHeight; y++)
         for (int x = 0; x < thumbnailImage.PixelWidth; x++)
@@ -201,19 +201,20 @@ public partial class MainWindow : Window
       """);
     var previous = selected;
     var tab = AddTab(appearanceUrl);
+    var appearance = new AppearanceTestState { tab = tab };
     await WaitForAsync(() => tab.IsBrowserInitialized && !tab.IsLoading);
     DarkPage.IsChecked = true;
-    await WaitForBrowserStateAsync(tab,
+    await appearance.WaitForAppearanceAsync(
       "matchMedia('(prefers-color-scheme:dark)').matches && getComputedStyle(document.body).backgroundColor === 'rgb(20, 20, 20)'");
     check(tab.ColorMode == PageColorMode.Dark && LightPage.IsChecked == false,
       "Dark checkbox updates actual page theme and excludes light mode");
     LightPage.IsChecked = true;
-    await WaitForBrowserStateAsync(tab,
+    await appearance.WaitForAppearanceAsync(
       "matchMedia('(prefers-color-scheme:light)').matches && getComputedStyle(document.body).backgroundColor === 'rgb(240, 240, 240)'");
     check(tab.ColorMode == PageColorMode.Light && DarkPage.IsChecked == false,
       "Light checkbox updates actual page theme and excludes dark mode");
     TransparentPage.IsChecked = true;
-    await WaitForAsync(() => tab.TransparentBackground && tab.Program.PageBackgroundAlphaProfile == Core.OutputColorProfiles.TransparentAlphaProfile);
+    await WaitForAsync(() => tab.TransparentBackground && appearance.HasTransparentBackground());
     check(true, "Transparent background produces zero alpha while content remains opaque");
     SelectTab(previous);
     check(TransparentPage.IsChecked == previous.TransparentBackground
@@ -230,11 +231,11 @@ public partial class MainWindow : Window
     // The short pause lets the reload begin before polling, so the wait does not pass on the page
     // state from before the reload.
     await Task.Delay(500);
-    await WaitForBrowserStateAsync(tab,
+    await appearance.WaitForAppearanceAsync(
       "matchMedia('(prefers-color-scheme:light)').matches && getComputedStyle(document.body).backgroundColor === 'rgba(0, 0, 0, 0)'");
     check(true, "Appearance survives page reload");
     TransparentPage.IsChecked = false;
-    await WaitForAsync(() => !tab.TransparentBackground && tab.Program.PageBackgroundAlphaProfile == Core.OutputColorProfiles.ExactBgraProfile);
+    await WaitForAsync(() => !tab.TransparentBackground && appearance.HasOpaqueBackground());
     check(true, "Disabling transparency restores the original page background");
     LightPage.IsChecked = false;
     check(tab.ColorMode == PageColorMode.Default && DarkPage.IsChecked == false,

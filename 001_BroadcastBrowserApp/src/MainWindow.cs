@@ -47,12 +47,13 @@ Panel text<span id="clear">Transparent child</span></div>
 			// The check depends on the tab's menu handler being a BackgroundMenuHandler. The cast
 			// throws if another handler is installed.
 			var handler = (BackgroundMenuHandler)tab.MenuHandler!;
-			await RunScriptAsync("(window.originalColor = getComputedStyle(panel).backgroundColor, window.originalImage = getComputedStyle(panel).backgroundImage, true)",
+			var state = new BackgroundMenuTestState { tab = tab, main = main, check = check, handler = handler, browser = browser };
+			await state.ExpectAsync("(window.originalColor = getComputedStyle(panel).backgroundColor, window.originalImage = getComputedStyle(panel).backgroundImage, true)",
 				"Record original background declarations");
 
 			// #clear is already transparent and untouched, so it must produce an empty menu.
-			var menu = await ShowMenuAsync(main, "#clear");
-			check(ItemHeaders(menu).Length == 0, "Already transparent unmodified element has no background commands");
+			var menu = await state.OpenContextMenuAsync(main, "#clear");
+			check(ks(menu).Length == 0, "Already transparent unmodified element has no background commands");
 			menu.IsOpen = false;
 			// Clearing the menu lets the wait below notice only a menu opened by the native click
 			// that follows.
@@ -66,17 +67,17 @@ Panel text<span id="clear">Transparent child</span></div>
 			browser.GetHost().SendMouseClickEvent(new MouseEvent(350, 150, CefEventFlags.None), MouseButtonType.Right, true, 1);
 			await WaitForAsync(() => tab.ContextMenu is not null);
 			menu = tab.ContextMenu!;
-			check(!ItemHeaders(menu).Contains("Restore Background")
-				&& !ItemHeaders(menu).Contains("Reset All Background Changes"),
+			check(!ks(menu).Contains("Restore Background")
+				&& !ks(menu).Contains("Reset All Background Changes"),
 				"Real Chromium right-click offers only the relevant Remove Background command");
 			menu.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Remove Background"))
 				.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 			// Clicking the item is expected to close the menu as well as remove the background.
 			// The wait requires both.
-			await WaitForAsync(() => IsBackgroundRemoved(tab) && !menu.IsOpen);
+			await WaitForAsync(() => state.HasBackgroundColor() && !menu.IsOpen);
 			check(true, "Remove Background menu click reveals parent background in captured output pixels");
 			menu.IsOpen = false;
-			await RunScriptAsync("getComputedStyle(panel).backgroundImage === 'none' && getComputedStyle(panel).backgroundColor === 'rgba(0, 0, 0, 0)' && panel.hasAttribute('data-broadcast-browser-background-removed') && panel.textContent.includes('Panel text')",
+			await state.ExpectAsync("getComputedStyle(panel).backgroundImage === 'none' && getComputedStyle(panel).backgroundColor === 'rgba(0, 0, 0, 0)' && panel.hasAttribute('data-broadcast-browser-background-removed') && panel.textContent.includes('Panel text')",
 				"Removal tracks the element and preserves content");
 
 			// Prove the complete request is stable through repeated native OSR interactions.
@@ -103,17 +104,17 @@ Panel text<span id="clear">Transparent child</span></div>
 				menu = tab.ContextMenu!;
 				var expectedCommand = modified ? "Restore Background" : "Remove Background";
 				var unexpectedCommand = modified ? "Remove Background" : "Restore Background";
-				check(ItemHeaders(menu).Contains(expectedCommand)
-					&& ItemHeaders(menu).Contains("Reset All Background Changes")
-					&& !ItemHeaders(menu).Contains(unexpectedCommand),
+				check(ks(menu).Contains(expectedCommand)
+					&& ks(menu).Contains("Reset All Background Changes")
+					&& !ks(menu).Contains(unexpectedCommand),
 					$"Right-click {attempt + 1} opens with complete commands for the correct element");
 				menu.IsOpen = false;
 				// This gives the closed menu time to go away before the next click, so the next
 				// wait sees a fresh menu.
 				await Task.Delay(200);
 			}
-			menu = await ShowMenuAsync(main, "#panel");
-			check(ItemHeaders(menu).SequenceEqual(["Restore Background", "Reset All Background Changes"]),
+			menu = await state.OpenContextMenuAsync(main, "#panel");
+			check(ks(menu).SequenceEqual(["Restore Background", "Reset All Background Changes"]),
 				"Modified panel offers Restore and Reset, not Remove");
 
 			UpdateLayout();
@@ -137,23 +138,23 @@ Panel text<span id="clear">Transparent child</span></div>
 			await main.EvaluateScriptAsync("panel.style.border = '3px solid lime'");
 			await handler.ExecuteBackgroundAsync(browser, main.Identifier, "restore", menuState.Token);
 			menu.IsOpen = false;
-			await RunScriptAsync("getComputedStyle(panel).backgroundColor === originalColor && getComputedStyle(panel).backgroundImage === originalImage && panel.style.getPropertyPriority('background-color') === 'important' && panel.style.borderTopWidth === '3px' && !panel.hasAttribute('data-broadcast-browser-background-removed')",
+			await state.ExpectAsync("getComputedStyle(panel).backgroundColor === originalColor && getComputedStyle(panel).backgroundImage === originalImage && panel.style.getPropertyPriority('background-color') === 'important' && panel.style.borderTopWidth === '3px' && !panel.hasAttribute('data-broadcast-browser-background-removed')",
 				"Restore recovers color, image and priority without reverting unrelated edits");
 
-			menu = await ShowMenuAsync(main, "#panel");
+			menu = await state.OpenContextMenuAsync(main, "#panel");
 			menuState = await ElementBackgrounds.ReadAsync(main);
 			// While edits are locked the handler must ignore the action. The same token is then
 			// reused below, which shows the locked attempt did not use it up.
 			tab.ContextEditsLocked = true;
 			await handler.ExecuteBackgroundAsync(browser, main.Identifier, "remove", menuState.Token);
-			await RunScriptAsync("!panel.hasAttribute('data-broadcast-browser-background-removed')",
+			await state.ExpectAsync("!panel.hasAttribute('data-broadcast-browser-background-removed')",
 				"Interaction lock blocks background menu actions");
 			tab.ContextEditsLocked = false;
 			await handler.ExecuteBackgroundAsync(browser, main.Identifier, "remove", menuState.Token);
 			menu.IsOpen = false;
 
-			menu = await ShowMenuAsync(main, "#other");
-			check(ItemHeaders(menu).SequenceEqual(["Remove Background", "Reset All Background Changes"]),
+			menu = await state.OpenContextMenuAsync(main, "#other");
+			check(ks(menu).SequenceEqual(["Remove Background", "Reset All Background Changes"]),
 				"Unmodified element offers Remove plus tab-wide Reset when another element is modified");
 			var otherState = await ElementBackgrounds.ReadAsync(main);
 			// Opening the #other menu issued a new token, so the older #panel token must be
@@ -230,7 +231,7 @@ Panel text<span id="clear">Transparent child</span></div>
 """);
 			// The menu is opened on the nested frame so the handler receives that frame's
 			// identifier.
-			menu = await ShowMenuAsync(nested, "#inside");
+			menu = await state.OpenContextMenuAsync(nested, "#inside");
 			menuState = await ElementBackgrounds.ReadAsync(nested);
 			await handler.ExecuteBackgroundAsync(browser, nested.Identifier, "remove", menuState.Token);
 			check((await ElementBackgrounds.ReadAsync(nested)).Modified,
@@ -239,10 +240,10 @@ Panel text<span id="clear">Transparent child</span></div>
 
 			// The tracked transparent element has no command of its own. Changes in
 			// other frames must not hide its reset.
-			menu = await ShowMenuAsync(main, "#clear");
+			menu = await state.OpenContextMenuAsync(main, "#clear");
 			// #clear was removed-and-tracked by nothing, so it offers no Remove or Restore.
 			// Modified elements elsewhere still make the tab-wide Reset appear.
-			check(ItemHeaders(menu).SequenceEqual(["Reset All Background Changes"]),
+			check(ks(menu).SequenceEqual(["Reset All Background Changes"]),
 				"Transparent child offers only Reset when other backgrounds were changed");
 			var resetState = await ElementBackgrounds.ReadAsync(main);
 			// One reset issued from the main frame is expected to clear both frames' edit maps.
@@ -250,7 +251,7 @@ Panel text<span id="clear">Transparent child</span></div>
 			check(await ElementBackgrounds.ReadAsync(main) is { Count: 0 }
 				&& await ElementBackgrounds.ReadAsync(nested) is { Count: 0 },
 				"Reset restores all modified elements across tab frames");
-			await RunScriptAsync("getComputedStyle(panel).backgroundColor === originalColor && getComputedStyle(other).backgroundColor === 'rgb(255, 215, 0)'",
+			await state.ExpectAsync("getComputedStyle(panel).backgroundColor === originalColor && getComputedStyle(other).backgroundColor === 'rgb(255, 215, 0)'",
 				"Reset restores multiple original backgrounds");
 			menu.IsOpen = false;
 			tab.ContextMenu = null;

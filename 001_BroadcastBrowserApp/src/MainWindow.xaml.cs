@@ -24,7 +24,7 @@ namespace BroadcastBrowser.App;
 public partial class MainWindow : Window
 {
     List<Bookmark> bookmarks = [];
-    Task? bookmarkSave;
+    Task bookmarkSave = Task.CompletedTask;
     bool bookmarksLoaded;
     readonly DispatcherTimer licenseTimer = new() { Interval = TimeSpan.FromSeconds(14.75) };
     bool enforcingOutputLicense;
@@ -35,28 +35,14 @@ public partial class MainWindow : Window
     Action? pendingUpdateRestart;
     readonly List<BrowserSurface> tabs = [];
     readonly Dictionary<Guid, Viewbox> hosts = [];
-    readonly List<IVideoOutputProvider> providers = [new GpuHddlProvider(), new DeckLinkProvider()];
-    IReadOnlyList<OutputDevice> devices = [];
-    List<Destination> destinations = [];
     BrowserSurface? selected;
-    AppPreferences preferences = new();
-    Task? preferenceSave;
     bool workspaceRestoreFailed;
     readonly SemaphoreSlim workspaceSaves = new(1, 1);
-    readonly Dictionary<BrowserSurface, string> pageLoadErrors = [];
-    readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(1) };
-    readonly Dictionary<Destination, TextBlock> outputLabels = [];
-    readonly Dictionary<Destination, Button> powerButtons = [];
-    readonly Dictionary<Destination, OutputThumbnail> outputThumbnails = [];
     string? discoveryMessage;
-    bool shuttingDown, closingAllowed, updating, setupBusy, initializing;
-    readonly Queue<string> pendingLaunchUrls = new();
+    bool shuttingDown, closingAllowed, updating, setupBusy;
     bool shutdownSaveAttempted;
     bool showingOutputs;
-    readonly DispatcherTimer deviceTimer = new() { Interval = TimeSpan.FromSeconds(20) };
-    Task? deviceRefresh;
     OutputSetupWindow? setupDialog;
-    readonly List<Button> outputManagement = [];
 
     void About_Click(object sender, RoutedEventArgs e)
     {
@@ -167,9 +153,9 @@ document.querySelector('button').onclick = () => {
             using (var finish = new ManualResetEventSlim())
             {
                 // The reader is created on the worker thread, and `reading` is set only once it
-                // exists. The busy block therefore starts with a live reader, and the worker gives
-                // up after 2 s if `finish` is never set.
-                var busy = Task.Run(() => { using var background = new AudioRouteReader(one.Route); reading.Set(); finish.Wait(2000); return background.FramesRead; });
+                // exists. The busy block therefore starts with a live reader, which counts loud
+                // blocks until `finish` is set.
+                var busy = Task.Run(new RouteReadState { reading = reading, finish = finish, audio = new AudioTestState { one = one } }.CountLoudBlocks);
                 var audioBeforeBusy = tab.Audio.SamplesPublished;
                 try
                 {
@@ -208,8 +194,8 @@ document.querySelector('button').onclick = () => {
             await SaveWorkspaceAsync();
             // Reads the settings back from disk after the save, so the check covers what was
             // actually persisted rather than the in-memory state.
-            Check(ShowSettings.Load(null).Tabs.Single(t => t.Link == "about:blank").AudioMuted, "Workspace persists per-tab mute");
-            Capture(this, "audio-outputs-muted.png");
+            Check(ShowSettings.Load(null).Tabs.Single(t => t.Address == "about:blank").AudioMuted, "Workspace persists per-tab mute");
+            new ScreenshotCapture { directory = directory, window = this }.SaveScreenshot(this, "audio-outputs-muted.png");
             tab.AudioMuted = false;
             await Task.Delay(100);
             one.Route.Clear();
@@ -256,7 +242,7 @@ document.querySelector('button').onclick = () => {
                 // made must survive the rebuild of the device list.
                 dialog.UpdateDevices(devices, "Refreshed");
                 Check(((AudioDeviceChoice)audioChoice.SelectedItem!).Id == "default", "Audio selection survives device discovery refresh");
-                Capture(dialog, "audio-setup.png");
+                new ScreenshotCapture { directory = directory, window = this }.SaveScreenshot(dialog, "audio-setup.png");
             }
             finally { dialog.Close(); }
             // A Windows device change is handled by the output session and must

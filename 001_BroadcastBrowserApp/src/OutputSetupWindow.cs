@@ -258,9 +258,9 @@ public sealed class OutputSetupWindow : Window
         string SelectedAudio => (audio.SelectedItem as AudioDeviceChoice)?.Id ?? "native";
 
         /// <summary>
-        /// With no filter item selected, the filter falls back to Box.
+        /// With no filter item selected, the filter falls back to CpuNearestNeighbor.
         /// </summary>
-        ResampleFilter SelectedFilter => filter.SelectedItem is ComboBoxItem i ? (ResampleFilter)i.Tag : ResampleFilter.Box;
+        ResampleFilter SelectedFilter => filter.SelectedItem is ComboBoxItem i ? (ResampleFilter)i.Tag : ResampleFilter.CpuNearestNeighbor;
 
         public Editor(IReadOnlyList<OutputDevice> devices, DestinationSettings configuration, int number,
             ResamplingCapabilities resampling)
@@ -370,13 +370,13 @@ public sealed class OutputSetupWindow : Window
             SelectKeying(desiredKey);
             // GPU outputs are always opaque; otherwise the saved alpha is used, or Premultiplied.
             alpha.SelectedItem = (this.device.SelectedItem as OutputDevice)?.ProviderId == "gpu" ? AlphaMode.Opaque : configuration?.Alpha ?? AlphaMode.Premultiplied;
-            scale.SelectedItem = configuration?.Scale ?? ScaleMode.SourceRelative;
+            scale.SelectedItem = configuration?.Scale ?? ScaleMode.Fit;
 
             var selectedMode = mode.SelectedItem as VideoMode;
-            // New outputs default to Lanczos3 when it is available for the first format, and
-            // otherwise to Box.
-            var initialFilter = configuration?.Filter ?? (resampling.UnavailableReason(ResampleFilter.Lanczos3, selectedMode?.Width ?? 0, selectedMode?.Height ?? 0) == null
-                ? ResampleFilter.Lanczos3 : ResampleFilter.Box);
+            // New outputs default to HighQualityCubic when it is available for the first format, and
+            // otherwise to CpuNearestNeighbor.
+            var initialFilter = configuration?.Filter ?? (resampling.UnavailableReason(ResampleFilter.HighQualityCubic, selectedMode?.Width ?? 0, selectedMode?.Height ?? 0) == null
+                ? ResampleFilter.HighQualityCubic : ResampleFilter.CpuNearestNeighbor);
             filter.SelectedItem = filter.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (ResampleFilter)i.Tag == initialFilter);
             if (configuration != null && this.device.SelectedItem == null)
                 unavailable.Text = "Unavailable device: " + configuration.DeviceId +

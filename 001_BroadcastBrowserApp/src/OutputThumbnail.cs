@@ -84,10 +84,10 @@ internal sealed class OutputThumbnail
         var horizontal = (double)mode.Width / source!.Width;
         var vertical = (double)mode.Height / source.Height;
         // Fit uses the smaller ratio so the whole frame shows, Fill the larger so it covers and
-        // crops, OneToOne draws pixels unscaled.
+        // crops, Native draws pixels unscaled.
         if (scale == ScaleMode.Fit) horizontal = vertical = Math.Min(horizontal, vertical);
         else if (scale == ScaleMode.Fill) horizontal = vertical = Math.Max(horizontal, vertical);
-        else if (scale == ScaleMode.OneToOne) horizontal = vertical = 1;
+        else if (scale == ScaleMode.Native) horizontal = vertical = 1;
         // Centres the scaled source in the mode; a negative offset means the source overflows and
         // is cropped.
         var left = (mode.Width - source.Width * horizontal) / 2;

@@ -38,7 +38,7 @@ public sealed record ShowSettings(List<TabSettings> Tabs, List<DestinationSettin
             show.Tabs.Where(t => t.Id.HasValue).Select(t => t.Id).Distinct().Count() != show.Tabs.Count(t => t.Id.HasValue) ||
             show.Outputs.Any(o => string.IsNullOrWhiteSpace(o.DeviceId) || string.IsNullOrWhiteSpace(o.ModeId) ||
                 (o.DeviceId.StartsWith("zenvarex:", StringComparison.Ordinal) &&
-                 (!Guid.TryParse(o.DeviceId[4..], out var id) || id == Guid.Empty ||
+                 (!Guid.TryParse(o.DeviceId["zenvarex:".Length..], out var id) || id == Guid.Empty ||
                   string.IsNullOrWhiteSpace(o.Name) || o.Name.Trim().Length > 128 || o.Name.Contains('\0'))) ||
                 !Enum.IsDefined(o.Alpha) || !Enum.IsDefined(o.Scale) || !Enum.IsDefined(o.Filter) ||
                 !Enum.IsDefined(o.EffectiveKeying) || o.AlphaLumaThreshold is < 0 or > 255) ||

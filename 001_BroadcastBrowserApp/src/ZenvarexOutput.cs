@@ -17,7 +17,7 @@ public sealed class ZenvarexOutput:IVideoOutput,IDisposable,IEmbeddedAudioOutput
 	public OutputStatistics Statistics=>new(Interlocked.Read(ref frames),Interlocked.Read(ref lateFrames),0,Volatile.Read(ref error),Volatile.Read(ref active)==0?null:$"ZENVAREX Transport · {name} · {Volatile.Read(ref connections)} subscribers",AudioReader==null?"ZENVAREX Transport audio off":"ZENVAREX Transport · stereo 48 kHz");
 	public void Start(OutputSettings settings,Func<VideoFrame> acquireFrame,Func<ScaleMode> scaleMode){
 		ArgumentNullException.ThrowIfNull(acquireFrame);ArgumentNullException.ThrowIfNull(scaleMode);
-		if(!NdiOutputProvider.Modes.Contains(settings.Mode)||settings.EffectiveKeying is not(KeyingMode.None or KeyingMode.FillWithAlpha))throw new ArgumentException("Unsupported ZENVAREX Transport output format/keying.");
+		if(!NdiOutputProvider.Modes.Contains(settings.Mode)||settings.EffectiveKeying is not(KeyingMode.Off or KeyingMode.AlphaLuma))throw new ArgumentException("Unsupported ZENVAREX Transport output format/keying.");
 		lock(gate){
 			ObjectDisposedException.ThrowIf(disposed,this);if(worker!=null)throw new InvalidOperationException("ZENVAREX output is already started.");
 			cancellation=new();Volatile.Write(ref error,null);Interlocked.Exchange(ref frames,0);Interlocked.Exchange(ref lateFrames,0);
@@ -33,8 +33,8 @@ public sealed class ZenvarexOutput:IVideoOutput,IDisposable,IEmbeddedAudioOutput
 		AudioRouteReader? audio=AudioReader;Thread? audioWorker=null;long audioPosition=0;
 		try{
 			Guid clockId=Guid.NewGuid(),clockEpoch=Guid.NewGuid();
-			BroadcastBrowser.Core.AlphaMode alpha=settings.EffectiveKeying==KeyingMode.FillWithAlpha?BroadcastBrowser.Core.AlphaMode.Ignore:settings.Alpha;
-			Zenvarex.Transport.AlphaMode zenvarexAlpha=alpha switch{BroadcastBrowser.Core.AlphaMode.Straight=>Zenvarex.Transport.AlphaMode.Straight,BroadcastBrowser.Core.AlphaMode.Premultiplied=>Zenvarex.Transport.AlphaMode.Premultiplied,_=>Zenvarex.Transport.AlphaMode.Ignore};
+			BroadcastBrowser.Core.AlphaMode alpha=settings.EffectiveKeying==KeyingMode.AlphaLuma?BroadcastBrowser.Core.AlphaMode.Opaque:settings.Alpha;
+			Zenvarex.Transport.AlphaMode zenvarexAlpha=alpha switch{BroadcastBrowser.Core.AlphaMode.Straight=>Zenvarex.Transport.AlphaMode.Straight,BroadcastBrowser.Core.AlphaMode.Premultiplied=>Zenvarex.Transport.AlphaMode.Premultiplied,_=>Zenvarex.Transport.AlphaMode.Opaque};
 			var tracks=new List<TrackDescriptor>{new(){TrackId=VideoTrackId,Kind=TrackKind.Video,Name="Picture",ClockId=clockId,ClockEpoch=clockEpoch,Video=VideoFormat.Bgra(settings.Mode.Width,settings.Mode.Height,(int)settings.Mode.TimeScale,(int)settings.Mode.FrameDuration)with{Primaries="rec709",Transfer="srgb",Alpha=zenvarexAlpha}}};
 			if(audio!=null)tracks.Add(new(){TrackId=AudioTrackId,Kind=TrackKind.Audio,Name="Audio",ClockId=clockId,ClockEpoch=clockEpoch,Audio=new AudioFormat()});
 			TransportSource source=new(id,name,"zenvarex.broadcast-browser","Broadcast Browser",tracks);

@@ -20,7 +20,7 @@ public sealed class ZenvarexOutputProvider : IVideoOutputProvider
     public static OutputDevice Describe(string id, string name)
     {
         if (!id.StartsWith("zenvarex:", StringComparison.Ordinal)
-            || !Guid.TryParse(id[4..], out var guid) || guid == Guid.Empty)
+            || !Guid.TryParse(id["zenvarex:".Length..], out var guid) || guid == Guid.Empty)
             throw new ArgumentException("Invalid ZENVAREX Transport output identity.");
         return new(id, "ZENVAREX Transport · " + name, "zenvarex",
             NdiOutputProvider.Modes, false, false);
@@ -42,7 +42,7 @@ public sealed class ZenvarexOutputProvider : IVideoOutputProvider
 
     public IVideoOutput CreateNamed(OutputDevice device, string name)
     {
-        if (device.ProviderId != Id || !Guid.TryParse(device.Id[4..], out var guid)
+        if (device.ProviderId != Id || !Guid.TryParse(device.Id["zenvarex:".Length..], out var guid)
             || guid == Guid.Empty)
             throw new ArgumentException("Create a named ZENVAREX Transport output first.");
         // The name must be 1 to 128 characters after trimming and contain no NUL. The trimmed form

@@ -25,7 +25,7 @@ public sealed record OutputDevice(
     string Name,
     string ProviderId,
     IReadOnlyList<VideoMode> Modes,
-    bool SupportsExternalKey,
+    bool SupportsExternalKey = false,
     bool SupportsInternalKey = false,
     IReadOnlyList<string>? KeyingModeIds = null)
 {
