@@ -1,0 +1,77 @@
+// Stand-in for CefSharp.Wpf's off-screen browser control (see Cef.cs). It is a plain WPF Control that keeps the
+// address, zoom and handlers it is given; it creates no browser, so it never loads, paints or raises its events.
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CefSharp.Wpf
+{
+    public sealed class CefSettings
+    {
+        public string? RootCachePath { get; set; }
+        public string? CachePath { get; set; }
+        public string? LogFile { get; set; }
+        public bool WindowlessRenderingEnabled { get; set; }
+        public uint BackgroundColor { get; set; }
+        public CommandLineArgDictionary CefCommandLineArgs { get; } = [];
+    }
+
+    public sealed class CommandLineArgDictionary : Dictionary<string, string>
+    {
+        /// <summary>Adds a switch that takes no value.</summary>
+        public void Add(string name) => Add(name, "1");
+    }
+
+    /// <summary>One off-screen paint: a BGRA, top-down buffer valid only during the event.</summary>
+    public sealed class PaintEventArgs(bool isPopup, IntPtr bufferHandle, int width, int height) : EventArgs
+    {
+        public bool IsPopup { get; } = isPopup;
+        public IntPtr BufferHandle { get; } = bufferHandle;
+        public int Width { get; } = width;
+        public int Height { get; } = height;
+        public bool Handled { get; set; }
+    }
+
+#pragma warning disable CS0067 // Without an engine no page loads or paints, so these events are never raised.
+    public class ChromiumWebBrowser : Control, IWebBrowser, IDisposable
+    {
+        public ChromiumWebBrowser(string? initialAddress = null) => Address = initialAddress!;
+
+        public string Address { get; private set; }
+        public string Title { get; } = "";
+        public bool IsLoading { get; }
+        public bool IsBrowserInitialized { get; }
+        public bool CanGoBack { get; }
+        public bool CanGoForward { get; }
+        public bool CanExecuteJavascriptInMainFrame { get; }
+        public bool IsDisposed { get; private set; }
+        public double ZoomLevel { get; set; }
+        public float DpiScaleFactor { get; private set; } = 1;
+
+        public ILifeSpanHandler? LifeSpanHandler { get; set; }
+        public IRequestHandler? RequestHandler { get; set; }
+        public IContextMenuHandler? MenuHandler { get; set; }
+        public IAudioHandler? AudioHandler { get; set; }
+
+        public event DependencyPropertyChangedEventHandler? TitleChanged;
+        public event DependencyPropertyChangedEventHandler? AddressChanged;
+        public event EventHandler<LoadErrorEventArgs>? LoadError;
+        public event EventHandler<FrameLoadEndEventArgs>? FrameLoadEnd;
+        public event EventHandler<PaintEventArgs>? Paint;
+
+        public void Load(string url) => Address = url;
+
+        /// <summary>No browser is ever created.</summary>
+        public IBrowser GetBrowser() => null!;
+
+        public virtual void NotifyDpiChange(float newDpi) => DpiScaleFactor = newDpi;
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing) => IsDisposed = true;
+    }
+#pragma warning restore CS0067
+}
