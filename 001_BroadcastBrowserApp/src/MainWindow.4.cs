@@ -298,7 +298,7 @@ public partial class MainWindow
             // The setup window is opened against a running output. Clearing and then restoring its
             // device list must not reset the unsaved name or the selected device and format.
             await one.StartAsync();
-            var setup = new OutputSetupWindow(devices, one.Configuration);
+            var setup = new OutputSetupWindow(devices, one.Configuration, null);
             var renamed = Descendants<TextBox>(setup).Single(c => AutomationProperties.GetName(c) == "Destination name");
             renamed.Text = "Unsaved output name";
             setup.UpdateDevices(Array.Empty<OutputDevice>(), "Disconnected");

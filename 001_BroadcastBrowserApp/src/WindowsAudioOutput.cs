@@ -74,7 +74,7 @@ internal sealed class WindowsAudioOutput : IDisposable
             try
             {
                 player = new WasapiPlayerBuilder().WithDevice(device).WithSharedMode()
-                    .WithEventSync().WithLatency(refTimesInMiliseconds: 60).Build();
+                    .WithEventSync().WithLatency(milliseconds: 60).Build();
                 int sampleRate = player.DeviceMixFormat.SampleRate;
                 player.Init(OutputSampleRateConverter.Create(source, sampleRate));
                 Name += sampleRate == 48_000 ? " · 48 kHz" : $" · 48 → {sampleRate / 1_000.0:0.###} kHz";
@@ -147,7 +147,7 @@ internal sealed class WindowsAudioOutput : IDisposable
             try
             {
                 player = new WasapiPlayerBuilder().WithDevice(device).WithExclusiveMode()
-                    .WithPollingSync().WithLatency(refTimesInMiliseconds: 60).Build();
+                    .WithPollingSync().WithLatency(milliseconds: 60).Build();
                 player.Init(new Pcm24WaveProvider(OutputSampleRateConverter.Create(source!, rate)));
                 Name += $" · Dante exclusive · {rate / 1_000.0:0.###} kHz / 24-bit";
                 danteExclusive = true;
