@@ -34,7 +34,7 @@ public sealed class ZenvarexOutput:IVideoOutput,IDisposable,IEmbeddedAudioOutput
 		try{
 			Guid clockId=Guid.NewGuid(),clockEpoch=Guid.NewGuid();
 			BroadcastBrowser.Core.AlphaMode alpha=settings.EffectiveKeying==KeyingMode.AlphaLuma?BroadcastBrowser.Core.AlphaMode.Opaque:settings.Alpha;
-			Zenvarex.Transport.AlphaMode zenvarexAlpha=alpha switch{BroadcastBrowser.Core.AlphaMode.Straight=>Zenvarex.Transport.AlphaMode.Straight,BroadcastBrowser.Core.AlphaMode.Premultiplied=>Zenvarex.Transport.AlphaMode.Premultiplied,_=>Zenvarex.Transport.AlphaMode.Opaque};
+			Zenvarex.Transport.AlphaMode zenvarexAlpha=alpha switch{BroadcastBrowser.Core.AlphaMode.Straight=>Zenvarex.Transport.AlphaMode.Straight,BroadcastBrowser.Core.AlphaMode.Premultiplied=>Zenvarex.Transport.AlphaMode.Premultiplied,_=>Zenvarex.Transport.AlphaMode.Ignore};
 			var tracks=new List<TrackDescriptor>{new(){TrackId=VideoTrackId,Kind=TrackKind.Video,Name="Picture",ClockId=clockId,ClockEpoch=clockEpoch,Video=VideoFormat.Bgra(settings.Mode.Width,settings.Mode.Height,(int)settings.Mode.TimeScale,(int)settings.Mode.FrameDuration)with{Primaries="rec709",Transfer="srgb",Alpha=zenvarexAlpha}}};
 			if(audio!=null)tracks.Add(new(){TrackId=AudioTrackId,Kind=TrackKind.Audio,Name="Audio",ClockId=clockId,ClockEpoch=clockEpoch,Audio=new AudioFormat()});
 			TransportSource source=new(id,name,"zenvarex.broadcast-browser","Broadcast Browser",tracks);
