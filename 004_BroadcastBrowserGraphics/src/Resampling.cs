@@ -9,7 +9,7 @@ public sealed record ResamplingCapabilities(int MaximumBitmapSize, IReadOnlyDict
     {
         if (!Enum.IsDefined(filter)) return "Unknown resampling filter.";
         // The CPU filter does not depend on the GPU, so it is always reported as available.
-        if (filter == ResampleFilter.DirectNearestNeighbor) return null;
+        if (filter == ResampleFilter.CpuNearestNeighbor) return null;
         if (Failures.TryGetValue(filter, out string? reason)) return reason;
         // A width and height of zero, the default, skip the size check unless MaximumBitmapSize is
         // negative.
@@ -26,7 +26,7 @@ public static class Resampling
         value.EffectiveKeying == KeyingMode.AlphaLuma ? value.AlphaLumaThreshold : null;
 
     public static OutputFrameCache CreateCache(OutputSettings settings, int width, int height,
-        int stride, AlphaMode unkeyedAlpha)
+        int stride, AlphaMode unkeyedAlpha = AlphaMode.Opaque)
     {
         ResampleFilter filter = settings.Filter;
         // Alpha from the settings is used only when hardware keying is active. Otherwise the
@@ -50,27 +50,27 @@ public static class Resampling
     }
 
     public static string Description(ResampleFilter filter) => filter switch {
-        ResampleFilter.DirectNearestNeighbor => "Preserves hard pixel edges using the CPU. Useful for pixel art or when GPU filtering is unavailable.",
-        ResampleFilter.DirectNearestNeighborGpu => "Preserves hard pixel edges using the GPU. Useful for pixel art.",
-        ResampleFilter.DirectBilinear => "Smooth interpolation for general browser content; fine text can appear softer.",
-        ResampleFilter.DirectBicubic => "Sharper interpolation for text and graphics.",
-        ResampleFilter.DirectMultisample => "Additional samples smooth edges when reducing an image by a small amount.",
-        ResampleFilter.DirectHighQuality => "High-quality text and graphics scaling, with prefiltering when reducing large viewports.",
+        ResampleFilter.CpuNearestNeighbor => "Preserves hard pixel edges using the CPU. Useful for pixel art or when GPU filtering is unavailable.",
+        ResampleFilter.NearestNeighbor => "Preserves hard pixel edges using the GPU. Useful for pixel art.",
+        ResampleFilter.Linear => "Smooth interpolation for general browser content; fine text can appear softer.",
+        ResampleFilter.Cubic => "Sharper interpolation for text and graphics.",
+        ResampleFilter.MultiSampleLinear => "Additional samples smooth edges when reducing an image by a small amount.",
+        ResampleFilter.HighQualityCubic => "High-quality text and graphics scaling, with prefiltering when reducing large viewports.",
         _ => "Unknown filter.",
     };
 
     public static string Label(ResampleFilter filter) => filter switch {
-        ResampleFilter.DirectNearestNeighbor => "Nearest neighbor (CPU)",
-        ResampleFilter.DirectNearestNeighborGpu => "Nearest neighbor (GPU)",
-        ResampleFilter.DirectBilinear => "Bilinear (GPU)",
-        ResampleFilter.DirectBicubic => "Bicubic (GPU)",
-        ResampleFilter.DirectMultisample => "Multisample linear (GPU)",
-        ResampleFilter.DirectHighQuality => "High-quality bicubic (GPU)",
+        ResampleFilter.CpuNearestNeighbor => "Nearest neighbor (CPU)",
+        ResampleFilter.NearestNeighbor => "Nearest neighbor (GPU)",
+        ResampleFilter.Linear => "Bilinear (GPU)",
+        ResampleFilter.Cubic => "Bicubic (GPU)",
+        ResampleFilter.MultiSampleLinear => "Multisample linear (GPU)",
+        ResampleFilter.HighQualityCubic => "High-quality bicubic (GPU)",
         _ => "Unknown filter",
     };
 
     /// <summary>Creates one processor instance.</summary>
-    public static IFrameProcessor Create(ResampleFilter filter) => filter == ResampleFilter.DirectNearestNeighbor
+    public static IFrameProcessor Create(ResampleFilter filter) => filter == ResampleFilter.CpuNearestNeighbor
         ? new CpuFrameProcessor()
         : new Direct2DFrameProcessor(filter);
 
@@ -81,9 +81,9 @@ public static class Resampling
         int maximumSize = 0;
         string? adapterName = null;
         // Only GPU filters are probed, since the CPU filter needs no adapter.
-        ResampleFilter[] filters = Enum.GetValues<ResampleFilter>().Where(f => f != ResampleFilter.DirectNearestNeighbor).ToArray();
+        ResampleFilter[] filters = Enum.GetValues<ResampleFilter>().Where(f => f != ResampleFilter.CpuNearestNeighbor).ToArray();
         try {
-            using Direct2DFrameProcessor probe = new(ResampleFilter.DirectNearestNeighborGpu);
+            using Direct2DFrameProcessor probe = new(ResampleFilter.NearestNeighbor);
             maximumSize = probe.MaximumBitmapSize;
             adapterName = probe.AdapterName;
             using VideoFrame source = new(8, 8, false);
