@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using BroadcastBrowser.Core;
+using BroadcastBrowser.Graphics;
 using DeckLinkAPI;
 
 namespace BroadcastBrowser.DeckLink;
@@ -229,6 +230,76 @@ public sealed class DeckLinkOutput : IVideoOutput, IEmbeddedAudioOutput, IDeckLi
     }
 
     public void ScheduledPlaybackHasStopped() { }
+    /// <summary>
+    /// Frames queued ahead of playback. PlaybackTimeline.Recover keeps the next frame three frames
+    /// past the clock's frame, which four queued frames just meet; the fifth leaves room for a
+    /// late completion.
+    /// </summary>
+    const int PrerollFrames = 5;
+    public void Start(OutputSettings settings, Func<VideoFrame?> acquireFrame, Func<ScaleMode> scaleMode)
+    {
+        // Setup runs in the order Stop tears down in reverse; any failure tears down what was set
+        // up so far.
+        DeckLinkProvider.RequireMta();
+        this.settings = settings; acquire = acquireFrame!; scale = scaleMode;
+        try
+        {
+            // The same device, keying and format checks as the output setup window.
+            DeckLinkProvider.ValidateConfiguration(deviceId, settings.Mode.Id, settings.EffectiveKeying);
+            device = DeckLinkProvider.Find(deviceId);
+            output = DeckLinkCompatibility.Require<IDeckLinkOutput_v15_3_1>(device, "video output");
+            var mode = (_BMDDisplayMode)uint.Parse(settings.Mode.Id);
+            int width = settings.Mode.Width, height = settings.Mode.Height;
+            bool keyed = settings.UsesHardwareKeying;
+            _BMDPixelFormat format = DeckLinkPixelFormats.ForKeying(keyed);
+            DeckLinkInteropOutputParameters.RowBytesForPixelFormat(output, format, width, out stride);
+            // Keyed frames take the BGRA raster directly; fill-only frames are converted from it.
+            int bgraStride = keyed ? stride : checked(width * 4);
+            cache = Resampling.CreateCache(settings, width, height, bgraStride, AlphaMode.Opaque);
+            if (!keyed) frameConverter = new(output, width, height, bgraStride, stride, format);
+            output.EnableVideoOutput(mode, _BMDVideoOutputFlags.bmdVideoOutputFlagDefault); videoEnabled = true;
+            if (keyed)
+            {
+                keyer = DeckLinkCompatibility.Require<IDeckLinkKeyer>(device, "keyer");
+                keyer.Enable(settings.EffectiveKeying == KeyingMode.External ? 1 : 0); keyEnabled = true;
+                keyer.SetLevel(255);
+                if (settings.EffectiveKeying == KeyingMode.Internal)
+                    inputStatusTimer = new(_ => ReadInputStatus(), null, 0, 1000);
+            }
+            output.SetScheduledFrameCompletionCallback(this); callbackRegistered = true;
+            if (AudioReader is not null)
+            {
+                // Silent audio preroll covers the prerolled video; playback then keeps as much
+                // queued ahead of the clock.
+                audioPrerollEnd = AudioTimeline.SampleAt(PrerollFrames * settings.Mode.FrameDuration,
+                    settings.Mode.TimeScale);
+                audioBufferFrames = checked((int)audioPrerollEnd);
+                output.EnableAudioOutput(_BMDAudioSampleRate.bmdAudioSampleRate48kHz,
+                    _BMDAudioSampleType.bmdAudioSampleType16bitInteger, 2,
+                    _BMDAudioOutputStreamType.bmdAudioOutputStreamTimestamped); audioEnabled = true;
+                audioQueue = new(AudioReader.Read, WriteAudio, audioBufferFrames); audioReady = new();
+                audioTimelineVersion = AudioReader.TimelineVersion;
+                output.SetAudioCallback(this); audioCallbackRegistered = true;
+            }
+            for (int i = 0; i < PrerollFrames; i++)
+            {
+                DeckLinkInteropOutputParameters.CreateVideoFrame(output, width, height, stride, format, 0,
+                    out var frame);
+                frames.Add(frame!);
+            }
+            running = true;
+            DeckLinkPreroll.Start(audioEnabled, output.BeginAudioPreroll,
+                () => { foreach (IDeckLinkMutableVideoFrame frame in frames) Schedule((IDeckLinkVideoFrame)frame); },
+                () =>
+                {
+                    // RenderAudioSamples sets audioReady when the silence is queued or audio fails.
+                    audioReady!.Wait(); output.EndAudioPreroll();
+                    if (!running) throw new InvalidOperationException(error);
+                },
+                () => output.StartScheduledPlayback(0, settings.Mode.TimeScale, 1.0));
+        }
+        catch { Stop(); throw; }
+    }
     public void Stop()
     {
         // Stop performs COM calls, so it needs the same MTA thread as the other DeckLink
