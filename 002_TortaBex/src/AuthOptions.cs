@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace TortaBex;
 
-/// <summary>Configuration for <see cref="AuthClient"/>. Only ProductKey is required.</summary>
+/// <summary>Configuration for <see cref="LicensingClient"/>. Only ProductKey is required.</summary>
 public sealed record AuthOptions
 {
     /// <summary>Client endpoint URL. Defaults to https://api.licensing.example/client.</summary>
@@ -16,7 +16,7 @@ public sealed record AuthOptions
     public string? EditionKey { get; init; }
 
     /// <summary>Optional app version string.</summary>
-    public string? AppVersion { get; init; } = typeof(AuthClient).Assembly.GetName().Version?.ToString() ?? "1.0";
+    public string? AppVersion { get; init; } = typeof(LicensingClient).Assembly.GetName().Version?.ToString() ?? "1.0";
 
     /// <summary>Request test licenses.</summary>
     public bool TestMode { get; init; }

@@ -16,7 +16,7 @@ public sealed partial class LicensingClient
     /// 10 characters to 12.
     /// </summary>
     private static string Base64UrlEncode(byte[] x) => Convert.ToBase64String(x).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    private static byte[] Base64UrlDecode(string x) => Convert.FromBase64String(x.Replace('-', '+').Replace('_', '/').PadRight((x.Length + 3) / 4 * 4, '='));
+    internal static byte[] Base64UrlDecode(string x) => Convert.FromBase64String(x.Replace('-', '+').Replace('_', '/').PadRight((x.Length + 3) / 4 * 4, '='));
 
     private PermanentPayload VerifyActivation(SignedLease x)
     {
@@ -149,7 +149,7 @@ public sealed partial class LicensingClient
         finally { gate.Release(); }
     }
 
-    private static void WriteVerified(string path, string text, CancellationToken cancellation)
+    internal static void WriteVerified(string path, string text, CancellationToken cancellation)
     {
         var full = Path.GetFullPath(path);
         var temp = Path.Combine(Path.GetDirectoryName(full)!, ".zenvarex-auth-" + Guid.NewGuid().ToString("N") + ".tmp");

@@ -39,6 +39,34 @@ public sealed partial class LicensingClient : IDisposable
     {
     }
 
+    /// <summary>
+    /// Loads the saved credential, or starts with a new installation id, then takes a permanent
+    /// activation or a stored lease back into force, so an unexpired licence still works after a
+    /// restart without the network. Null client and store mean the licensing endpoint and the
+    /// user's profile.
+    /// </summary>
+    internal LicensingClient(AuthOptions options, ServerTimeClient? client, CredentialStore? store, TimeProvider clock)
+    {
+        this.options = options;
+        this.client = client ?? new ServerTimeClient(options);
+        this.store = store ?? new CredentialStore(CredentialStore.UserFolder(options));
+        this.clock = clock;
+        credential = this.store.Load() ?? new SavedCredential(Guid.NewGuid().ToString("N"), null);
+        if (IsPermanentOffline) LoadOfflineActivation();
+        else if (credential.Lease != null)
+        {
+            // A lease that no longer verifies is ignored; the next refresh replaces it.
+            try
+            {
+                var payload = LeaseVerifier.Verify(credential.Lease, options, credential.InstallationId);
+                var until = DateTimeOffset.FromUnixTimeSeconds(payload.ExpiresAt);
+                offlineUntil = payload.License.ExpiresAt is { } exp && exp < until ? exp : until;
+                currentLicense = payload.License;
+            }
+            catch (SoftwareAuthException) { }
+        }
+    }
+
     public LicenseInfo? License => currentLicense;
 
     public DateTimeOffset? OfflineValidUntil => IsPermanentOffline || credential.Lease == null || currentLicense == null
@@ -157,7 +185,7 @@ public sealed partial class LicensingClient : IDisposable
             request.HasPolled = true;
             TokenResponse response;
             try { response = await client.Request<TokenResponse>(new { route = "/api/installations/token", deviceCode = request.DeviceCode }, null, cancellation).ConfigureAwait(false); }
-            catch (SoftwareAuthException x) when (x.Code is "expired_token" or "slow_down") { linkRequest = null; throw; }
+            catch (SoftwareAuthException x) when (x.Code is "expired_token" or "access_denied") { linkRequest = null; throw; }
             if (!Regex.IsMatch(response.AccessToken, "^[A-Za-z0-9_-]{1,4096}$")) throw new SoftwareAuthException("invalid_response", "The access token is invalid.");
             // The token is saved before verification and any old lease and offline state are
             // cleared. If ApplyVerification then throws, the installation stays linked but has no

@@ -70,6 +70,13 @@ public sealed class LinkRequest
     [System.Text.Json.Serialization.JsonIgnore]
     internal bool HasPolled { get; set; }
 
+    /// <summary>
+    /// Token for listing and releasing the licence's installations while the link is pending, when
+    /// the link was started with manageInstallations.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonInclude]
+    internal string? AccessToken { get; init; }
+
     /// <summary>Short code the customer enters at the verification URL.</summary>
     public required string UserCode { get; init; }
 
