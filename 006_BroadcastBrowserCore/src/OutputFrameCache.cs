@@ -40,9 +40,9 @@ public sealed class OutputFrameCache(int width, int height, int stride, AlphaMod
   if (width <= 0 || height <= 0 || stride < checked(width * 4)) throw new ArgumentException("Invalid output raster.");
   if (alphaLumaThreshold is < 0 or > 255) throw new ArgumentOutOfRangeException(nameof(alphaLumaThreshold), "AlphaLuma threshold must be between 0 and 255.");
   var full = source is not null && source.Width == width && source.Height == height;
-  // When no resampling is needed, every scale mode renders the same raster, so they share Stretch
+  // When no resampling is needed, every scale mode renders the same 1:1 raster, so they share Native
   // and switching modes does not re-render.
-  var effectiveScale = FrameScaling.RequiresResampling(source, width, height, scale) ? scale : ScaleMode.Stretch;
+  var effectiveScale = FrameScaling.RequiresResampling(source, width, height, scale) ? scale : ScaleMode.Native;
   var sequence = source?.Sequence ?? -1;
   var repeated = sequence == lastSequence && effectiveScale == lastScale;
   // Zero-copy hands out the source's own buffer, so it requires no per-pixel change: no AlphaLuma,
