@@ -65,6 +65,8 @@ public class CoreAudioTests
         using (var frame = reader.AcquireFrameAtOutputSample(1000 + 24_000)) Assert.Equal(1, frame!.Pixels[0]);
         reader.ReportPlayback(1000 + 12_000);
         Assert.Equal(0.25, buffer.Position);
+        reader.Read(block);
+        Assert.Equal(1, reader.Underruns);
     }
 
     [Fact]
@@ -101,6 +103,7 @@ public class CoreAudioTests
         reader.Read(block);
         Assert.Equal(0.5f, reader.Peak);
         tab.Audio.Publish(Tone(0.5f, 24_000));
+        reader.Read(block);
         reader.Read(block);
         Assert.Equal(2, reader.Underruns);
         tab.Audio.Reset("Device lost");
