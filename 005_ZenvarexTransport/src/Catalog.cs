@@ -29,7 +29,7 @@ internal sealed class Catalog : IDisposable {
             }
             else if (Encoding.ASCII.GetString(signature) != "DJPTCAT1" || view.ReadUInt32(8) != 1 || view.ReadInt32(16) != Records || view.ReadInt32(20) != RecordBytes) throw new TransportException("versionMismatch", "Invalid discovery catalog header.");
         }
-        catch { view?.Dispose(); mapping?.Dispose(); mutex.Dispose(); throw; }
+        catch { view?.Dispose(); mapping?.Dispose(); mutex.ReleaseMutex(); mutex.Dispose(); throw; }
         finally { if (!mutex.SafeWaitHandle.IsClosed) mutex.ReleaseMutex(); }
     }
     /// <summary>
@@ -80,10 +80,11 @@ internal sealed class Catalog : IDisposable {
     private T Locked<T>(Func<T> action) { if (!WindowsObjects.Enter(mutex, 2000, out _)) throw new TransportException("resourceLimit", "Discovery catalog is busy."); try { return action(); } finally { mutex.ReleaseMutex(); } }
     /// <summary>
     /// Start time is compared so that a reused process ID does not count as alive. Access denial
-    /// counts as alive.
+    /// counts as alive. Outside Windows a start time reads some milliseconds apart from one reading
+    /// to the next, so half a second is allowed; a reused ID starts later than that.
     /// </summary>
-    private static bool Alive(SourceDescriptor source) { try { using var process = Process.GetProcessById(source.ProcessId); return !process.HasExited && process.StartTime.ToUniversalTime().ToFileTimeUtc() == source.ProcessCreationTimeUtc; } catch (ArgumentException) { return false; } catch (InvalidOperationException) { return false; } catch (System.ComponentModel.Win32Exception) { return true; } }
-    public void Dispose() { view.Dispose(); mapping.Dispose(); mutex.Dispose(); }
+    private static bool Alive(SourceDescriptor source) { try { using var process = Process.GetProcessById(source.ProcessId); return !process.HasExited && Math.Abs(process.StartTime.ToUniversalTime().ToFileTimeUtc() - source.ProcessCreationTimeUtc) < TimeSpan.TicksPerSecond / 2; } catch (ArgumentException) { return false; } catch (InvalidOperationException) { return false; } catch (System.ComponentModel.Win32Exception) { return true; } }
+    public void Dispose() { view.Dispose(); mapping.Dispose(); WindowsObjects.Release(mutex, WindowsObjects.Prefix + ".Catalog"); mutex.Dispose(); }
 }
 public static class TransportDiscovery { public static IReadOnlyList<SourceDescriptor> GetSources() { using var catalog = new Catalog(); return catalog.Read(); } }
 internal static class FloatRgbConverter {

@@ -8,8 +8,7 @@ public sealed record CompatibilityResult(
     string Reason)
 {
     /// <summary>
-    /// Defaults to None when the conversion cost is not set; serialized as its enum name.
+    /// The library conversion the delivery takes; null when the track is delivered as published.
     /// </summary>
-    [JsonConverter(typeof(JsonStringEnumConverter))]
-    public VideoConversionCost ZenvarexConversionCost { get; init; } = VideoConversionCost.None;
+    public VideoConversionCost? ZenvarexConversionCost { get; init; }
 }

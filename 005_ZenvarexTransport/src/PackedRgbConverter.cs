@@ -51,7 +51,7 @@ internal static class PackedRgbConverter
                     sourceRow.Slice(offset + alphaComponent * group, group).CopyTo(destinationRow.Slice(offset + group * 3, group));
                     // An ignored alpha channel is overwritten with full opacity rather than
                     // copied.
-                    if (source.Alpha == VideoAlphaMode.OpaqueIgnored)
+                    if (source.Alpha == AlphaMode.Ignore)
                     {
                         Write(destinationRow, offset + group * 3, target, 1);
                     }

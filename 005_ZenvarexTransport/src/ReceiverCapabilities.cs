@@ -42,6 +42,57 @@ public sealed partial record ReceiverCapabilities
         };
 
     /// <summary>
+    /// Applies what the receiver takes (kinds, sizes, channels, mapping bytes) and picks the delivery:
+    /// the published track when its pixel format is accepted, else, where conversion is allowed,
+    /// the first accepted pixel format the library converts it to.
+    /// </summary>
+    internal CompatibilityResult Resolve(SourceDescriptor source, TrackDescriptor track, out TrackDescriptor delivery)
+    {
+        delivery = track;
+        if (!source.IsAvailable || source.State is SourceState.Stopped or SourceState.Faulted
+            || track.State is SourceState.Stopped or SourceState.Faulted)
+        {
+            return new(CompatibilityStatus.Unavailable, "Source or track is not available.");
+        }
+
+        if (track.Kind == TrackKind.Video ? !Video : !Audio)
+        {
+            return new(CompatibilityStatus.Incompatible, "Receiver does not take this kind of track.");
+        }
+
+        if (track.Kind == TrackKind.Video ? track.Video!.Width > MaxWidth || track.Video.Height > MaxHeight
+            : track.Audio!.Channels > MaxChannels)
+        {
+            return new(CompatibilityStatus.Incompatible, "Track exceeds the receiver's size or channel limit.");
+        }
+
+        if (TrackBuffer.SizeOf(track) > MaxMappingBytes)
+        {
+            return new(CompatibilityStatus.Incompatible, "Track buffer exceeds the receiver's mapping limit.");
+        }
+
+        VideoConversionCost? cost = null;
+        if (track.Kind == TrackKind.Video && AllowVideoConversion && PixelFormats is { Length: > 0 }
+            && !PixelFormats.Contains(track.Video!.PixelFormat))
+        {
+            foreach (var pixelFormat in PixelFormats)
+            {
+                if (VideoFormatConverter.TryGetFormat(track.Video, pixelFormat, out var converted))
+                {
+                    delivery = track with { Video = converted };
+                    cost = VideoConversionCosts.GetOptions(track.Video).Single(option => option.Destination == converted);
+                    break;
+                }
+            }
+        }
+
+        var result = EvaluateDelivery(delivery);
+        return cost is null || result.Status != CompatibilityStatus.Compatible
+            ? result
+            : new(CompatibilityStatus.CompatibleWithConversion, "Converted to an accepted pixel format.") { ZenvarexConversionCost = cost };
+    }
+
+    /// <summary>
     /// Order matters: pixel format, then requirements, then the custom policy. The first failure
     /// wins, and the policy is consulted only when both built-in checks pass.
     /// </summary>

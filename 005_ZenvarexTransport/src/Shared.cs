@@ -13,6 +13,8 @@ public enum AlphaMode
     Opaque,
     Straight,
     Premultiplied,
+    /// <summary>Alpha bytes are present but carry nothing; receivers write them as opaque.</summary>
+    Ignore,
 }
 
 /// <summary>Color model interpretation associated with a full video frame.</summary>

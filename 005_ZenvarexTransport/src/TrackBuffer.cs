@@ -61,11 +61,11 @@ internal sealed class TrackBuffer:IDisposable
         try
         {
             mapping=writer?WindowsObjects.Mapping(resources.MappingName,resources.MappingBytes,true):
-                MemoryMappedFile.OpenExisting(resources.MappingName);
+                WindowsObjects.OpenMapping(resources.MappingName);
             view=mapping.CreateViewAccessor(0,resources.MappingBytes);
             for(int i=0;i<mutexes.Length;i++)
-                mutexes[i]=writer?WindowsObjects.Mutex(resources.MutexNames[i],out _):Mutex.OpenExisting(resources.MutexNames[i]);
-            available=writer?WindowsObjects.Event(resources.EventName):EventWaitHandle.OpenExisting(resources.EventName);
+                mutexes[i]=writer?WindowsObjects.Mutex(resources.MutexNames[i],out _):WindowsObjects.OpenMutex(resources.MutexNames[i]);
+            available=writer?WindowsObjects.Event(resources.EventName):WindowsObjects.OpenEvent(resources.EventName);
             // The writer stamps the header; a reader checks it against its own descriptor before
             // reading any slot.
             if(writer)WriteHeader();else {ValidateHeader();InitializeCursor();}

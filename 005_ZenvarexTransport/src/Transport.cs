@@ -62,3 +62,5 @@ internal sealed record AcceptedBody(Guid SubscriptionId, TrackResources[] Tracks
 internal sealed record ErrorBody(string Code, string Message);
 internal sealed record GenerationBody(Guid TrackId, Guid GenerationId);
 internal sealed record FormatBody(Guid TrackId, TrackResources Resources);
+internal sealed record DescribeBody();
+internal sealed record Empty();

@@ -102,11 +102,11 @@ public sealed class TransportSource : IAsyncDisposable
             var format = track.Descriptor.Video;
             // For opaque BGRA, the alpha byte of every pixel at offset 3 must be 255. Rows are
             // addressed by Stride, so padding bytes past Width × 4 are not checked.
-            if (format.PixelFormat == VideoPixelFormat.Bgra8 && format.Alpha == VideoAlphaMode.Opaque)
+            if (format.PixelFormat == VideoPixelFormats.Bgra8 && format.Alpha == AlphaMode.Opaque)
                 for (var row = 0; row < format.Height; ++row) for (var x = 0; x < format.Width; ++x)
                     if (pixels[row * format.Stride + x * 4 + 3] != 255) throw new ArgumentException("Opaque video requires alpha 255.");
             // The sequence is advanced before the drop check, so packets skipped while
-            // reconfiguring or not Ready/Degraded still use a number. Subscribers see the gap. A
+            // reconfiguring or not Ready/Running still use a number. Subscribers see the gap. A
             // value of 1 marks the first packet of a track and is always flagged as a
             // discontinuity.
             var sequence = checked(++track.Sequence);
@@ -144,11 +144,11 @@ public sealed class TransportSource : IAsyncDisposable
         }
     }
     /// <summary>
-    /// Frames flow only when both the source and the track are Ready or Degraded.
+    /// Frames flow only when both the source and the track are Ready or Running.
     /// </summary>
     bool CanPublish(TrackState track) =>
-        descriptor.State is SourceState.Ready or SourceState.Degraded &&
-        track.Descriptor.State is SourceState.Ready or SourceState.Degraded;
+        descriptor.State is SourceState.Ready or SourceState.Running &&
+        track.Descriptor.State is SourceState.Ready or SourceState.Running;
     TrackState GetTrack(Guid id, TrackKind kind)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
@@ -356,7 +356,7 @@ public sealed class TransportSource : IAsyncDisposable
                 {
                     // Each connection holds at most one subscription.
                     if (closed || buffers.Count > 0) throw new TransportException("malformedRequest", "Connection is closed or already subscribed.");
-                    if (request.SourceId != owner.descriptor.SourceId || owner.disposed || owner.descriptor.State is SourceState.Ended or SourceState.Faulted)
+                    if (request.SourceId != owner.descriptor.SourceId || owner.disposed || owner.descriptor.State is SourceState.Stopped or SourceState.Faulted)
                         throw new TransportException("sourceUnavailable", "Source is unavailable.");
                     // Subscribing during a reconfiguration, or with a stale revision, is refused
                     // so the client never gets buffers for an outdated format.
@@ -364,7 +364,7 @@ public sealed class TransportSource : IAsyncDisposable
                         throw new TransportException("sourceChanged", "Source changed; refresh its description.");
                     if (request.TrackIds is null || request.TrackIds.Length == 0 || request.TrackIds.Distinct().Count() != request.TrackIds.Length || request.TrackIds.Any(id => !owner.tracks.ContainsKey(id)))
                         throw new TransportException("unsupportedFormat", "Select distinct available tracks.");
-                    if (request.TrackIds.Any(id => owner.tracks[id].Descriptor.State is SourceState.Ended or SourceState.Faulted))
+                    if (request.TrackIds.Any(id => owner.tracks[id].Descriptor.State is SourceState.Stopped or SourceState.Faulted))
                         throw new TransportException("sourceUnavailable", "Selected track is unavailable.");
                     var required = request.TrackIds.Sum(id => TrackBuffer.SizeOf(owner.tracks[id].Descriptor));
                     // Comparing against the remaining budget, instead of adding required to
@@ -395,39 +395,42 @@ public sealed class TransportSource : IAsyncDisposable
         internal async Task ReplaceAsync(TrackDescriptor replacement)
         {
             TrackBuffer buffer;
-            CancellationTokenSource cancellation;
-            Task offered;
+            TaskCompletionSource<bool> accepted = new(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (sync)
             {
                 // A session not subscribed to this track, or already closed, takes no part in the
                 // reconfiguration.
-                if (closed || !buffers.TryGetValue(replacement.TrackId, out buffer!)) return;
-                buffer.Begin(replacement with { Revision = buffer.Descriptor.Revision + 1 }, out cancellation, out offered);
+                if (closed || !buffers.ContainsKey(replacement.TrackId)) return;
+                buffer = TrackBuffer.Create(owner.descriptor.InstanceId, subscriptionId, replacement);
+                offers[buffer.Resources.GenerationId] = (replacement.TrackId, accepted);
             }
             try
             {
-                // The new format is committed only after the subscriber accepts the offer. Frames
-                // are written in the new layout only after that.
-                await WireIngress.WaitForFormatAcceptanceAsync(offered, cancellation.Token).ConfigureAwait(false);
-                await SendAsync("DescribeLocalTrack", null, new LocalTrackBody(subscriptionId, buffer.Resources.Descriptor), cancellation.Token).ConfigureAwait(false);
-                await buffer.Publisher!.WriteAllAsync(new BufferedFrame(buffer.Descriptor, FrameDisposition.FormatChanged), cancellation.Token).ConfigureAwait(false);
-                buffer.CommitFormat();
-                await SendAsync("TrackReconfigured", null, new LocalTrackBody(subscriptionId, buffer.Resources.Descriptor), cancellation.Token).ConfigureAwait(false);
-            }
-            catch (Exception exception) when (exception is not OperationCanceledException)
-            {
-                // The terminal SourceEnded frame is written only when FailConfiguration reports
-                // true. If writing it fails as well, the configuration is cancelled.
-                if (buffer.FailConfiguration(cancellation, exception))
-                    try
+                // The new buffer is offered and swapped in only after the subscriber accepts it;
+                // FormatActivated then moves the subscriber's reads to it.
+                await SendAsync("FormatOffered", null, new FormatBody(replacement.TrackId, buffer.Resources), owner.shutdown.Token).ConfigureAwait(false);
+                await accepted.Task.WaitAsync(TimeSpan.FromSeconds(5), owner.shutdown.Token).ConfigureAwait(false);
+                lock (owner.gate)
+                {
+                    lock (sync)
                     {
-                        await buffer.Publisher!.WriteAllAsync(new BufferedFrame(buffer.Descriptor, FrameDisposition.SourceEnded, false, Error: exception.Message), CancellationToken.None).ConfigureAwait(false);
+                        ObjectDisposedException.ThrowIf(closed, this);
+                        var bytes = buffer.Resources.MappingBytes - buffers[replacement.TrackId].Resources.MappingBytes;
+                        buffers[replacement.TrackId].Dispose();
+                        buffers[replacement.TrackId] = buffer;
+                        owner.memoryBytes += bytes; reservedBytes += bytes;
                     }
-                    catch (Exception terminal) when (terminal is not OperationCanceledException)
-                    { buffer.CancelConfiguration("Track reconfiguration failed."); }
-                await NotifyAsync("TrackReconfigurationFailed", new ReconfigurationFailureBody(subscriptionId, replacement.TrackId, TransportClock.Timestamp, exception.Message), owner.shutdown.Token).ConfigureAwait(false);
+                }
+                await SendAsync("FormatActivated", null, new GenerationBody(replacement.TrackId, buffer.Resources.GenerationId), owner.shutdown.Token).ConfigureAwait(false);
             }
-            finally { buffer.Clear(); }
+            catch
+            {
+                // A subscriber that refuses, times out or is gone keeps a buffer of the old format,
+                // which later frames no longer fit, so its session is closed.
+                buffer.Dispose();
+                Dispose();
+            }
+            finally { lock (sync) offers.Remove(buffer.Resources.GenerationId); }
         }
         internal async Task NotifyAsync(string type, object body, CancellationToken token)
         {

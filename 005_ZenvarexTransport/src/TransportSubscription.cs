@@ -92,7 +92,7 @@ public sealed class TransportSubscription : IAsyncDisposable
             {
                 var track = latest.Tracks.SingleOrDefault(t => t.TrackId == id) ?? throw new ArgumentException("Unknown selected track.");
                 var result = source.capabilities.Evaluate(latest, track);
-                if (result.Status is CompatibilityStatus.UnsupportedFormat or CompatibilityStatus.UnsupportedTransfer)
+                if (result.Status is CompatibilityStatus.Incompatible or CompatibilityStatus.Unavailable)
                     throw new TransportException("unsupportedFormat", result.Reason);
             }
             var response = await source.RequestAsync("Subscribe", new SubscribeBody(latest.SourceId, latest.Revision, requested), cancellationToken).ConfigureAwait(false);
@@ -115,7 +115,7 @@ public sealed class TransportSubscription : IAsyncDisposable
                     // the compatibility check, compared by their serialized JSON.
                     if (!Equivalent(native, resources.Descriptor)) throw new TransportException("malformedRequest", "Accepted format differs from requested format.");
                     var result = source.capabilities.Resolve(latest, native, out var delivery);
-                    if (result.Status is CompatibilityStatus.UnsupportedFormat or CompatibilityStatus.UnsupportedTransfer)
+                    if (result.Status is CompatibilityStatus.Incompatible or CompatibilityStatus.Unavailable)
                         throw new TransportException("unsupportedFormat", result.Reason);
                     source.buffers[resources.Descriptor.TrackId] = TrackBuffer.Open(resources, source.capabilities.MaxMappingBytes);
                     source.deliveryTracks[resources.Descriptor.TrackId] = delivery;
@@ -214,7 +214,7 @@ public sealed class TransportSubscription : IAsyncDisposable
                                 current.Resources.Descriptor.Kind != offer.Resources.Descriptor.Kind)
                                 throw new TransportException("malformedRequest", "Format offer does not match subscribed track.");
                             var result = capabilities.Resolve(descriptor, offer.Resources.Descriptor, out var delivery);
-                            if (result.Status is CompatibilityStatus.UnsupportedFormat or CompatibilityStatus.UnsupportedTransfer)
+                            if (result.Status is CompatibilityStatus.Incompatible or CompatibilityStatus.Unavailable)
                                 throw new TransportException("unsupportedFormat", result.Reason);
                             // A new format is mapped and kept pending by generation id, not
                             // swapped in, because the publisher keeps writing the old generation

@@ -86,7 +86,7 @@ public static class VideoConversionCosts
                     Destination = destination,
                     Operation = repack
                         ? VideoConversionOperation.Repack
-                        : VideoConversionOperation.Conversion,
+                        : VideoConversionOperation.Convert,
                     Implementation = repack ? "parallel-channel-repack" :
                         vectorFloat ? "vector-float-with-scalar-tail" : "parallel-packed-rgb",
                     EstimatedWorkUnits = checked((long)row +
@@ -129,7 +129,7 @@ public static class VideoConversionCosts
         {
             Source = source,
             Destination = destinationFormat,
-            Operation = copy ? VideoConversionOperation.Repack : VideoConversionOperation.Conversion,
+            Operation = copy ? VideoConversionOperation.Repack : VideoConversionOperation.Convert,
             Implementation = copy ? "row-copy" : simd ? "avx2-with-scalar-tail" : "scalar",
             EstimatedWorkUnits = checked(inputBytes + outputBytes + area * perPixelUnits),
             BytesReadPerFrame = inputBytes,

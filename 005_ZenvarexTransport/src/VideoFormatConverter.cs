@@ -40,6 +40,38 @@ public static partial class VideoFormatConverter
         return true;
     }
 
+    /// <summary>
+    /// Returns the format reached by converting <paramref name="source"/> to <paramref name="pixelFormat"/>:
+    /// BGRA8 from every layout, and r210, 16-bit or float BGRA from the RGB layouts.
+    /// </summary>
+    public static bool TryGetFormat(VideoFormat source, uint pixelFormat, out VideoFormat destination)
+    {
+        // BGRA keeps the normalization's own rules, since Convert compares the records exactly.
+        if (pixelFormat == VideoPixelFormats.Bgra8) return TryGetBgraFormat(source, out destination);
+        destination = null!;
+        if (source is null || pixelFormat is not (VideoPixelFormats.R210 or VideoPixelFormats.Bgra16 or VideoPixelFormats.Bgra32Float))
+            return false;
+        try
+        {
+            source.Validate();
+            if (!RgbLayouts.Supports(source)) return false;
+            // r210 has no alpha, so its frames are opaque.
+            var format = source with
+            {
+                PixelFormat = pixelFormat,
+                Stride = checked(source.Width * VideoFormats.Get(pixelFormat).BytesPerPixel),
+                Alpha = pixelFormat == VideoPixelFormats.R210 ? AlphaMode.Opaque : source.Alpha
+            };
+            format.Validate();
+            destination = format;
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or OverflowException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>Allocates the complete BGRA8 raster for a validated source frame.</summary>
     public static byte[] ConvertToBgra(ReadOnlyMemory<byte> pixels, VideoFormat source)
     {
