@@ -59,14 +59,18 @@ internal static class WindowsObjects
     }
 
     /// <summary>
-    /// Windows frees a mapping with its last handle. Elsewhere the shared file is deleted by its
-    /// last user, known by an exclusive lock no other opener holds against it, taken under the
-    /// mutex that guards opening.
+    /// Windows frees a mapping with its last handle. Elsewhere the shared file, and the folder once
+    /// empty, are deleted by its last user, known by an exclusive lock no other opener holds
+    /// against it, taken under the mutex that guards opening.
     /// </summary>
     internal static void Release(Mutex mutex, string name)
     {
         if (OperatingSystem.IsWindows() || !Enter(mutex, 2000, out _)) return;
-        try { using (new FileStream(FilePath(name), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) File.Delete(FilePath(name)); }
+        try
+        {
+            using (new FileStream(FilePath(name), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) File.Delete(FilePath(name));
+            Directory.Delete(Folder);
+        }
         catch (IOException) { }
         finally { mutex.ReleaseMutex(); }
     }
