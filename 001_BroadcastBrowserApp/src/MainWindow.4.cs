@@ -354,9 +354,10 @@ public partial class MainWindow
             Assert(interaction.Success && Equals(interaction.Result, "Integration test"),
                 "Live page interaction updates the actual rendered instance");
 
-            // Assumes exactly one monitor window per running software destination, named "<route>
-            // monitor"; Single throws if there are none or several.
-            var monitor = Application.Current.Windows.OfType<Window>().Single(w => w.Title == one.Route.Name + " monitor");
+            // Assumes exactly one software output window per running software destination, titled
+            // after its device; Single throws if there are none or several.
+            var software = new OutputTestState { one = one };
+            var monitor = Application.Current.Windows.OfType<Window>().Single(software.IsSoftwareOutputWindow);
             var otherFrames = two.Output!.Statistics.Frames;
             monitor.Close();
             await WaitForAsync(() => one.Output == null);
@@ -373,7 +374,7 @@ public partial class MainWindow
                 "Closing one monitor leaves the other output running");
             await one.StartAsync();
             Assert(one.Output != null
-                && Application.Current.Windows.OfType<Window>().Count(w => w.Title == one.Route.Name + " monitor") == 1,
+                && Application.Current.Windows.OfType<Window>().Count(software.IsSoftwareOutputWindowAgain) == 1,
                 "Closed monitor restarts with exactly one window");
 
             one.Route.Clear();
@@ -519,7 +520,7 @@ public partial class MainWindow
                     Environment.TickCount,
                     System.Windows.Input.Key.Escape)
                 { RoutedEvent = System.Windows.Input.Keyboard.KeyDownEvent });
-                await WaitForAsync(() => gpu.Output == null && gpu.Error == "Stopped with Esc");
+                await WaitForAsync(new DisplayTestState { gpu = gpu }.GpuOutputStopped);
                 var restoredMode = DesktopDisplays.ModeId(DesktopDisplays.Find(display.Id)!.Current);
                 Assert(restoredMode == modeId,
                     $"Esc stops GPU output and preserves original display mode (before {modeId}, after {restoredMode}, error {gpu.Error ?? "none"})");

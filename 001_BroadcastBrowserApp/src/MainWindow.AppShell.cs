@@ -293,30 +293,12 @@ public partial class MainWindow : Window
 
   void EnableTabDrop(FrameworkElement target, BrowserSurface tab)
   {
-    target.Loaded += (_, _) =>
-    {
-      target.AllowDrop = true;
-    };
-    target.DragOver += (_, e) =>
-    {
-      if (!IsTabDrag(e)) return;
-      // Dropping in the upper half inserts before the target tab, the lower half after it; the
-      // move happens live during drag-over.
-      double centre = target.ActualHeight / 2;
-      MoveTab(draggedTab, tab, e.GetPosition(target).Y <= centre);
-      e.Effects = DragDropEffects.Move;
-      e.Handled = true;
-    };
-    target.DragLeave += (_, e) =>
-    {
-      if (IsTabDrag(e)) e.Handled = true;
-    };
-    target.Drop += (_, e) =>
-    {
-      if (!IsTabDrag(e)) return;
-      e.Effects = DragDropEffects.Move;
-      e.Handled = true;
-    };
+    // Left or right half of the target inserts before or after it, with a marker on that side.
+    var drop = new TabDropTarget { target = target, window = this, tab = tab };
+    target.Loaded += drop.OnLoaded;
+    target.DragOver += drop.OnDragOver;
+    target.DragLeave += drop.OnDragLeave;
+    target.Drop += drop.OnDrop;
   }
 
   void MoveTab(BrowserSurface source, BrowserSurface target, bool before)

@@ -185,7 +185,7 @@ document.querySelector('button').onclick = () => {
             Check(tab.Audio.SamplesPublished > before, "Background/minimized tabs continue audio capture");
             WindowState = WindowState.Normal;
             BuildTabs();
-            var mute = Descendants<ToggleButton>(TabStrip).Single(button => string.Equals(button.ToolTip?.ToString(), "Mute tab audio", StringComparison.OrdinalIgnoreCase));
+            var mute = Descendants<ToggleButton>(TabStrip).Single(new AudioTestState { tab = tab }.IsMuteButtonForTab);
             // Setting IsChecked alone does not run the handler, so a Click event is raised to go
             // through the same path as a user.
             mute.IsChecked = true; mute.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
