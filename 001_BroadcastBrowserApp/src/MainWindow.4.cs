@@ -151,10 +151,10 @@ public partial class MainWindow
             // set back to 1920 × 1080 afterwards so later frame and output checks see the full
             // raster again.
             clock.Width = 1280; clock.Height = 720;
-            await WaitForAsync(() => clock.Width == 1280 && clock.Height == 720);
+            await WaitForAsync(new OutputTestState { clock = clock }.IsHdFrame);
             Assert(true, "Changing the viewport changes the actual source raster to 1280 × 720");
             clock.Width = 1920; clock.Height = 1080;
-            await WaitForAsync(() => clock.Width == 1920 && clock.Height == 1080);
+            await WaitForAsync(new OutputTestState { clock = clock }.IsFullHdFrame);
 
             using (var alpha = lower.AcquireFrame())
             {

@@ -63,9 +63,9 @@ Panel text<span id="clear">Transparent child</span></div>
 			// require the popup to have opened from Chromium's own complete request.
 			browser.GetHost().SendMouseClickEvent(new MouseEvent(350, 150, CefEventFlags.None), MouseButtonType.Right, false, 1);
 			// The right-button down event (mouseUp false) is sent above and the up event here. The
-			// menu comes from Chromium's own request, not from ShowMenuAsync.
+			// menu comes from Chromium's own request, not from OpenContextMenuAsync.
 			browser.GetHost().SendMouseClickEvent(new MouseEvent(350, 150, CefEventFlags.None), MouseButtonType.Right, true, 1);
-			await WaitForAsync(() => tab.ContextMenu is not null);
+			await WaitForAsync(state.MenuOffersRemoveBackground);
 			menu = tab.ContextMenu!;
 			check(!ks(menu).Contains("Restore Background")
 				&& !ks(menu).Contains("Reset All Background Changes"),
@@ -100,7 +100,7 @@ Panel text<span id="clear">Transparent child</span></div>
 				await Task.Delay(50);
 				browser.GetHost().SendMouseClickEvent(new MouseEvent(clickX, clickY, CefEventFlags.None),
 					MouseButtonType.Right, true, 1);
-				await WaitForAsync(() => tab.ContextMenu is not null);
+				await WaitForAsync(state.IsMenuOpen);
 				menu = tab.ContextMenu!;
 				var expectedCommand = modified ? "Restore Background" : "Remove Background";
 				var unexpectedCommand = modified ? "Remove Background" : "Restore Background";
