@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             var filtered = destinations[0];
             var direct = destinations[1];
             Check(filtered.Output is not null && direct.Output is not null, "Filtered and matching-raster outputs start together");
-            await WaitForAsync(() => filtered.Output?.Statistics.Error == null);
+            await WaitForAsync(new FilterTestState { filtered = filtered }.FilteredOutputRunning);
             Check(filtered.Output!.Statistics.Error == null, "Live Chromium frames scale from 1080p to 720p through Direct2D");
             await SaveWorkspaceAsync();
             Check(ShowSettings.Load()!.Outputs[0].Filter == ResampleFilter.HighQualityCubic, "Workspace saves the selected filter");
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 "Changing filter preserves both sessions and the source route");
             await filtered.StartAsync();
             Check(filtered.Output is not null, "Output restarts with bilinear filtering");
-            await WaitForAsync(() => filtered.Output!.Statistics.Error == null);
+            await WaitForAsync(new FilterTestState { filtered = filtered }.FilteredOutputRunningAgain);
             Check(filtered.Output!.Statistics.Error == null, "Restarted filter renders without resource errors");
             filtered.Route.Clear();
             // A short gap lets the cleared route take effect before the same tab is taken again.
@@ -106,6 +106,6 @@ public partial class MainWindow : Window
             Check(destinations.All(d => d.Output is null && d.Error is null), "Clear, retake, and stop release output resources");
         }
         catch (Exception exception) { log.Add("FAIL " + exception); }
-        finally { File.WriteAllLines(Path.Combine(directory, "result.txt"), log); Closed += (_, _) => Close(); Close(); }
+        finally { File.WriteAllLines(Path.Combine(directory, "result.txt"), log); Closed += (_, _) => Dispatcher.InvokeShutdown(); Close(); }
     }
 }
