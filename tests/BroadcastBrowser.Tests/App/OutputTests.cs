@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BroadcastBrowser.App;
 using BroadcastBrowser.Core;
 using Zenvarex.Transport;
@@ -52,16 +51,6 @@ public sealed class OutputTests
         public void Dispose() => Disposed = true;
     }
 
-    static async Task Until(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "Timed out waiting for the output.");
-            await Task.Delay(10);
-        }
-    }
-
     [Fact]
     public async Task NdiOutputSendsTheRoutedPictureAndPlanarSoundUntilStopped()
     {
@@ -72,7 +61,7 @@ public sealed class OutputTests
         var output = new NdiOutput(() => sender) { AudioReader = new AudioRouteReader(route) };
         tab.Audio.Publish(Enumerable.Repeat(new[] { 0.125f, -0.25f }, 4800).SelectMany(pair => pair).ToArray());
         output.Start(new OutputSettings(Mode, false, AlphaMode.Premultiplied), route.AcquireFrame, () => route.Scale);
-        await Until(() => Volatile.Read(ref sender.Frames) >= 3 && Volatile.Read(ref sender.FirstSound) is not null);
+        await Wait.Until(() => Volatile.Read(ref sender.Frames) >= 3 && Volatile.Read(ref sender.FirstSound) is not null);
         Assert.Equal(tab.Pixels, sender.FirstFrame);
         // Left fills the first half, right the second, at NDI's level of ten times the browser's.
         Assert.Equal((1.25f, -2.5f), (sender.FirstSound![0], sender.FirstSound[480]));

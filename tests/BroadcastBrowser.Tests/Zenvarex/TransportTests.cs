@@ -28,16 +28,6 @@ public sealed class TransportTests
     static byte[] Frame(int width, int height, byte seed) =>
         Enumerable.Range(0, width * height * 4).Select(index => (byte)(index * 7 + seed)).ToArray();
 
-    static async Task Until(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "Timed out waiting for the transport.");
-            await Task.Delay(10);
-        }
-    }
-
     [Fact]
     public async Task PublishedSourceIsDiscoveredSubscribedAndReceived()
     {
@@ -121,7 +111,7 @@ public sealed class TransportTests
         await using var subscription = await TransportSubscription.ConnectAsync(Discover(id));
 
         await source.ReconfigureAsync(VideoTrack(8, 4));
-        await Until(() => subscription.Tracks.Single().Video!.Width == 8);
+        await Wait.Until(() => subscription.Tracks.Single().Video!.Width == 8);
         Assert.Equal(1, source.SubscriberCount);
         Assert.Equal(8, source.Descriptor.Tracks.Single().Video!.Width);
 
@@ -141,7 +131,7 @@ public sealed class TransportTests
         await using var subscription = await TransportSubscription.ConnectAsync(Discover(id));
         await source.UpdateStatusAsync("Stopped source", SourceState.Stopped);
         Assert.Equal(0, source.PublishVideo(VideoId, Frame(8, 2, 0), TransportClock.Timestamp));
-        await Until(() => subscription.Descriptor.State == SourceState.Stopped);
+        await Wait.Until(() => subscription.Descriptor.State == SourceState.Stopped);
         Assert.Equal(CompatibilityStatus.Unavailable,
             new ReceiverCapabilities().Evaluate(subscription.Descriptor, subscription.Descriptor.Tracks[0]).Status);
     }
