@@ -39,7 +39,7 @@ public sealed class BrowserSurface : ChromiumWebBrowser, IBrowserSurface, IAudio
             // Every frame gets the background script, because the background menu acts on the frame it was
             // opened in; a new document in the main frame needs the tab's appearance applied again.
             e.Frame.ExecuteJavaScriptAsync(ElementBackgrounds.InstallScript);
-            if (e.Frame.IsMain && GetBrowser() is { } browser) ApplyAppearance(browser);
+            if (e.Frame.IsMain) ApplyAppearance(e.Browser);
         };
     }
 
@@ -61,7 +61,7 @@ public sealed class BrowserSurface : ChromiumWebBrowser, IBrowserSurface, IAudio
     {
         TransparentBackground = transparent;
         ColorMode = colorMode;
-        if (GetBrowser() is { } browser) ApplyAppearance(browser);
+        if (IsBrowserInitialized) ApplyAppearance(GetBrowser());
     }
 
     private void ApplyAppearance(IBrowser browser)
@@ -86,7 +86,7 @@ public sealed class BrowserSurface : ChromiumWebBrowser, IBrowserSurface, IAudio
     {
         // The buffer is valid only during the paint, so it is copied into a frame of the store's own.
         var frame = new VideoFrame(paint.Width, paint.Height);
-        Marshal.Copy(paint.BufferHandle, frame.Pixels, 0, frame.Stride * frame.Height);
+        Marshal.Copy(paint.Buffer, frame.Pixels, 0, frame.Stride * frame.Height);
         long sequence = frame.Sequence;
         frames.Publish(frame);
         Interlocked.Exchange(ref latestFrameSequence, sequence);

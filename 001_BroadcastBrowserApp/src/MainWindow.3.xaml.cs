@@ -180,7 +180,8 @@ public partial class MainWindow : Window
             System.Windows.Automation.AutomationProperties.SetName(mute, "Mute " + ShortTitle(tab));
             // The strip is rebuilt so the icon, background and tooltip match the new mute state.
             mute.Click += (_, _) => { tab.AudioMuted = !tab.AudioMuted; BuildTabs(); Status.Text = tab.AudioMuted ? "Muted tab on every output." : "Unmuted tab on every output."; };
-            SourceVolumePopup.Attach(mute, tab.Audio, BuildTabs);
+            // The popup's changes refresh only this button: rebuilding the strip would unload it and close the popup.
+            SourceVolumePopup.Attach(mute, tab.Audio, () => { ((TextBlock)mute.Content).Text = tab.AudioMuted ? "\uE74F" : "\uE767"; mute.IsChecked = tab.AudioMuted; mute.Background = tab.AudioMuted ? ThemeBrush("ActiveBrush") : Brushes.Transparent; mute.ToolTip = tab.AudioMuted ? "Unmute this tab on all outputs" : "Mute this tab on all outputs"; });
             row.Children.Add(mute);
             var close = new Button { Content = "×", Width = 26, Height = 26, Padding = new Thickness(0), Margin = new Thickness(6,2,0,2), Background = Brushes.Transparent, ToolTip = "Close tab" };
             System.Windows.Automation.AutomationProperties.SetName(close, "Close " + ShortTitle(tab)); close.Click += (_,_) => RequestCloseTab(tab); row.Children.Add(close); var p = new Border { Child = row, Background = ThemeBrush(ReferenceEquals(tab, selected) && !showingOutputs ? "ActiveBrush" : "PanelBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(6,4,6,4), Margin = new Thickness(0,0,8,0) }; EnableTabDrop(p, tab); TabStrip.Children.Add(p);

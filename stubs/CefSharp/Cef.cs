@@ -1,6 +1,6 @@
 // Stand-in for CefSharp (the Chromium Embedded Framework for .NET), which the package registry here does not serve.
 // It holds only the types and members Broadcast Browser calls, in the shapes it calls them. It is no browser engine:
-// it renders nothing, loads nothing and runs no script; every script reports failure and no browser is ever created.
+// it renders nothing, loads nothing and runs no script; no browser is ever created, so every call that needs one throws.
 namespace CefSharp
 {
     /// <summary>Process-wide engine start and stop; without an engine, start always succeeds.</summary>
@@ -15,7 +15,6 @@ namespace CefSharp
 
     public enum CefErrorCode
     {
-        None = 0,
         Aborted = -3,
         FileNotFound = -6,
         ConnectionRefused = -102,
@@ -25,11 +24,11 @@ namespace CefSharp
 
     [Flags]
     public enum CefEventFlags { None = 0, LeftMouseButton = 1 << 4, RightMouseButton = 1 << 6 }
-    public enum MouseButtonType { Left, Middle, Right }
-    public enum MenuItemType { None, Command, Check, Radio, Separator, SubMenu }
+    public enum MouseButtonType { Left = 0, Right = 2 }
+    public enum MenuItemType { Check = 2, Radio = 3, Separator = 4 }
     public enum CefMenuCommand { NotFound = -1 }
-    public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed, OutOfMemory }
-    public enum WindowOpenDisposition { Unknown, CurrentTab, NewForegroundTab, NewBackgroundTab, NewPopup, NewWindow }
+    public enum CefTerminationStatus { }
+    public enum WindowOpenDisposition { }
 
     public readonly record struct MouseEvent(int X, int Y, CefEventFlags Modifiers);
 
@@ -40,16 +39,18 @@ namespace CefSharp
         public string? Message { get; set; }
     }
 
-    public sealed class LoadErrorEventArgs(IFrame frame, CefErrorCode errorCode, string errorText, string failedUrl) : EventArgs
+    public sealed class LoadErrorEventArgs(IBrowser browser, IFrame frame, CefErrorCode errorCode, string errorText, string failedUrl) : EventArgs
     {
+        public IBrowser Browser { get; } = browser;
         public IFrame Frame { get; } = frame;
         public CefErrorCode ErrorCode { get; } = errorCode;
         public string ErrorText { get; } = errorText;
         public string FailedUrl { get; } = failedUrl;
     }
 
-    public sealed class FrameLoadEndEventArgs(IFrame frame, int httpStatusCode) : EventArgs
+    public sealed class FrameLoadEndEventArgs(IBrowser browser, IFrame frame, int httpStatusCode) : EventArgs
     {
+        public IBrowser Browser { get; } = browser;
         public IFrame Frame { get; } = frame;
         public int HttpStatusCode { get; } = httpStatusCode;
     }
@@ -63,7 +64,6 @@ namespace CefSharp
     {
         int Identifier { get; }
         bool IsPopup { get; }
-        bool IsLoading { get; }
         IFrame MainFrame { get; }
         IBrowserHost GetHost();
         IFrame GetFrameByIdentifier(string identifier);
@@ -125,15 +125,14 @@ namespace CefSharp
     public interface IAudioHandler { }
 
     /// <summary>The browser's script, navigation and input calls; with no engine there is never a browser to
-    /// reach, so scripts report failure and the rest does nothing.</summary>
+    /// reach, so those that need one throw as GetBrowser does and the rest do nothing.</summary>
     public static class WebBrowserExtensions
     {
-        public static IBrowserHost GetBrowserHost(this IWebBrowser browser) => browser.GetBrowser()?.GetHost()!;
+        public static IBrowserHost GetBrowserHost(this IWebBrowser browser) => browser.GetBrowser().GetHost();
 
         public static Task<JavascriptResponse> EvaluateScriptAsync(this IWebBrowser browser, string script,
             TimeSpan? timeout = null, bool useImmediatelyInvokedFuncExpression = false)
-            => browser.GetBrowser()?.MainFrame.EvaluateScriptAsync(script, timeout: timeout)
-                ?? Task.FromResult(new JavascriptResponse { Message = "The browser has not been initialised." });
+            => browser.GetBrowser().MainFrame.EvaluateScriptAsync(script, timeout: timeout);
 
         public static void Back(this IWebBrowser browser) { }
         public static void Forward(this IWebBrowser browser) { }
@@ -152,7 +151,7 @@ namespace CefSharp
 namespace CefSharp.Enums
 {
     public enum ResultCode { NormalExit = 0 }
-    public enum ChannelLayout { LayoutNone = 0, LayoutMono = 2, LayoutStereo = 3 }
+    public enum ChannelLayout { LayoutStereo = 3 }
 }
 
 namespace CefSharp.Structs

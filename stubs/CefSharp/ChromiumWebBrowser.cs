@@ -1,5 +1,6 @@
 // Stand-in for CefSharp.Wpf's off-screen browser control (see Cef.cs). It is a plain WPF Control that keeps the
-// address, zoom and handlers it is given; it creates no browser, so it never loads, paints or raises its events.
+// address, zoom and handlers it is given; it creates no browser, so it never loads, paints or raises its events,
+// and GetBrowser throws as CefSharp's does before the browser is initialized.
 using System.Windows;
 using System.Windows.Controls;
 
@@ -22,13 +23,12 @@ namespace CefSharp.Wpf
     }
 
     /// <summary>One off-screen paint: a BGRA, top-down buffer valid only during the event.</summary>
-    public sealed class PaintEventArgs(bool isPopup, IntPtr bufferHandle, int width, int height) : EventArgs
+    public sealed class PaintEventArgs(bool isPopup, IntPtr buffer, int width, int height) : EventArgs
     {
         public bool IsPopup { get; } = isPopup;
-        public IntPtr BufferHandle { get; } = bufferHandle;
+        public IntPtr Buffer { get; } = buffer;
         public int Width { get; } = width;
         public int Height { get; } = height;
-        public bool Handled { get; set; }
     }
 
 #pragma warning disable CS0067 // Without an engine no page loads or paints, so these events are never raised.
@@ -60,8 +60,8 @@ namespace CefSharp.Wpf
 
         public void Load(string url) => Address = url;
 
-        /// <summary>No browser is ever created.</summary>
-        public IBrowser GetBrowser() => null!;
+        /// <summary>As in CefSharp, throws until the browser is initialized; here no browser is ever created.</summary>
+        public IBrowser GetBrowser() => IsBrowserInitialized ? null! : throw new Exception("The browser is not initialized yet; wait for IsBrowserInitialized.");
 
         public virtual void NotifyDpiChange(float newDpi) => DpiScaleFactor = newDpi;
 

@@ -49,8 +49,6 @@ namespace CefSharp.Wpf.Handler
 
     public class ContextMenuHandler(bool addDevtoolsMenuItems = false) : IContextMenuHandler
     {
-        protected bool AddDevtoolsMenuItems { get; } = addDevtoolsMenuItems;
-
         protected virtual bool RunContextMenu(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame,
             IContextMenuParams parameters, IMenuModel model, IRunContextMenuCallback callback) => false;
 

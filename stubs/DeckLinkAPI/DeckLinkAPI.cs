@@ -7,7 +7,7 @@ namespace DeckLinkAPI;
 public enum _BMDDisplayMode : uint { }
 public enum _BMDFieldDominance { bmdProgressiveFrame }
 public enum _BMDPixelFormat { bmdFormat8BitYUV, bmdFormat8BitBGRA }
-[Flags] public enum _BMDFrameFlags { bmdFrameFlagDefault = 0 }
+[Flags] public enum _BMDFrameFlags { }
 [Flags] public enum _BMDBufferAccessFlags { bmdBufferAccessRead = 1, bmdBufferAccessWrite = 2 }
 [Flags] public enum _BMDSupportedVideoModeFlags { bmdSupportedVideoModeKeying = 1 }
 [Flags] public enum _BMDVideoOutputFlags { bmdVideoOutputFlagDefault = 0 }
