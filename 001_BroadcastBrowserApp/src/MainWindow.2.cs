@@ -70,16 +70,17 @@ namespace BroadcastBrowser.App
                 throw new InvalidOperationException("Legacy or saved resampling filter did not restore.");
             log.Add("PASS Legacy workspaces retain CPU scaling and GPU resampling settings round-trip.");
 
-            // Only Lanczos3 is reported unsupported with a reason; 4096 is the raster limit
+            // Only HighQualityCubic is reported unsupported with a reason; 4096 is the raster limit
             // checked later against the 7680x4320 mode.
             var capabilities = new ResamplingCapabilities(4096, new Dictionary<ResampleFilter, string>
             {
                 [ResampleFilter.HighQualityCubic] = "Unavailable on test GPU"
             });
-            // This window starts on the GPU device with keying off and Pixel scaling; it is kept
+            // This window starts on the GPU device with keying off and Native scaling; it is kept
             // open for the dimming checks further down.
             var setup = new OutputSetupWindow(new[] { gpu, keyed, monitor },
                 new DestinationSettings("Display", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native), null, capabilities, null);
+            setup.Show();
             // Save follows the license policy for the "gpu" kind, so the check holds whether or
             // not a license is present.
             if (Descendants<Button>(setup).Single(b => b.IsDefault).IsEnabled != OutputLicensePolicy.Allows("gpu"))
@@ -88,6 +89,7 @@ namespace BroadcastBrowser.App
             // No existing destination is passed, so the first device, the software monitor, is
             // preselected and must be saveable without a license.
             var previewWindow = new OutputSetupWindow(new[] { preview, gpu }, null, null, capabilities, null);
+            previewWindow.Show();
             var previewSave = Descendants<Button>(previewWindow).Single(b => b.IsDefault);
             if (!previewSave.IsEnabled) throw new InvalidOperationException("Software monitors must be configurable without a license.");
             var previewSelector = Descendants<ComboBox>(previewWindow).Single(c => c.SelectedItem is OutputDevice);
@@ -127,6 +129,7 @@ namespace BroadcastBrowser.App
             // name "Output 2".
             var availableSetup = new OutputSetupWindow(new[] { gpu, keyed, monitor }, null, null, capabilities,
                 new[] { new DestinationSettings("Output 1", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native) });
+            availableSetup.Show();
             var newDeviceSelector = Descendants<ComboBox>(availableSetup).Single(c => c.SelectedItem is OutputDevice);
             if (newDeviceSelector.Items.Cast<OutputDevice>().Any(d => d.Id == gpu.Id) || Descendants<TextBox>(availableSetup).Single(c => AutomationProperties.GetName(c) == "Destination name").Text != "Output 2")
                 throw new InvalidOperationException("Adding must exclude assigned devices and suggest a unique name.");
@@ -138,9 +141,8 @@ namespace BroadcastBrowser.App
             availableSetup.Close();
             log.Add("PASS Output cards manage individual outputs; add excludes assigned devices and uses a unique name.");
 
-            // The dialog is shown so screenshots and layout-dependent state are real; finally
-            // closes it even when a check throws.
-            setup.Show();
+            // The dialog was shown when it was created, so screenshots and layout-dependent state
+            // are real; finally closes it even when a check throws.
             try
             {
                 shots.SaveScreenshot(setup, "disabled-output-options.png");
@@ -148,23 +150,23 @@ namespace BroadcastBrowser.App
                 var filter = Descendants<ComboBox>(setup).Single(c => AutomationProperties.GetName(c) == "Resampling filter");
                 ComboBoxItem filterItem(ResampleFilter value) => filter.Items.Cast<ComboBoxItem>().Single(i => (ResampleFilter)i.Tag == value);
                 // Unsupported filters stay listed but disabled and dimmed to at most 0.4 opacity;
-                // Bilinear must stay usable as the fallback.
+                // CpuNearestNeighbor must stay usable as the fallback.
                 if (filterItem(ResampleFilter.HighQualityCubic).IsEnabled || filterItem(ResampleFilter.HighQualityCubic).Opacity > 0.4 || !filterItem(ResampleFilter.Cubic).IsEnabled || !filterItem(ResampleFilter.CpuNearestNeighbor).IsEnabled)
                     throw new InvalidOperationException("Unsupported GPU resampling options must remain visible but disabled.");
                 filter.SelectedItem = filterItem(ResampleFilter.Cubic);
                 var oversized = new VideoMode("large", "8K test format", 7680, 4320, 1, 30);
                 var largeGpu = gpu with { Modes = new[] { mode, oversized } };
-                // Adding the 8K mode through a refresh, not a new window, checks that the Mitchell
+                // Adding the 8K mode through a refresh, not a new window, checks that the Cubic
                 // choice survives rediscovery.
                 setup.UpdateDevices(new[] { largeGpu, keyed, monitor }, "");
                 var refreshModeSelector = Descendants<ComboBox>(setup).Single(c => c.SelectedItem is VideoMode);
-                // 7680x4320 exceeds the 4096 bitmap limit, so GPU filters such as Mitchell must
-                // disable while Bilinear stays available.
+                // 7680x4320 exceeds the 4096 bitmap limit, so GPU filters such as Cubic must
+                // disable while CpuNearestNeighbor stays available.
                 refreshModeSelector.SelectedItem = oversized;
                 if (filterItem(ResampleFilter.Cubic).IsEnabled || !filterItem(ResampleFilter.CpuNearestNeighbor).IsEnabled)
                     throw new InvalidOperationException("GPU bitmap limits must disable filters for oversized output formats.");
                 refreshModeSelector.SelectedItem = mode;
-                // Going back to 1080p must re-enable Mitchell and keep it selected rather than
+                // Going back to 1080p must re-enable Cubic and keep it selected rather than
                 // falling back to another filter.
                 if (!filterItem(ResampleFilter.Cubic).IsEnabled || ((ComboBoxItem)filter.SelectedItem).Tag is not ResampleFilter selectedFilter || selectedFilter != ResampleFilter.Cubic)
                     throw new InvalidOperationException("Resampling selection must survive device refresh and re-enable for supported formats.");
@@ -203,7 +205,7 @@ namespace BroadcastBrowser.App
                 // carries transparency.
                 if (!alphaSelector.IsEnabled || (AlphaMode)alphaSelector.SelectedItem == AlphaMode.Opaque)
                     throw new InvalidOperationException("Internal keying must enable usable alpha.");
-                // Premultiplied is picked here so the next steps can show Off forcing Disabled
+                // Premultiplied is picked here so the next steps can show Off forcing Opaque
                 // while the chosen mode is remembered for re-enabling.
                 alphaSelector.SelectedItem = AlphaMode.Premultiplied;
                 device.SelectedItem = item(KeyingMode.Off);

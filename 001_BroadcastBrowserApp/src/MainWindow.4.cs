@@ -299,6 +299,7 @@ public partial class MainWindow
             // device list must not reset the unsaved name or the selected device and format.
             await one.StartAsync();
             var setup = new OutputSetupWindow(devices, one.Configuration, null);
+            setup.Show();
             var renamed = Descendants<TextBox>(setup).Single(c => AutomationProperties.GetName(c) == "Destination name");
             renamed.Text = "Unsaved output name";
             setup.UpdateDevices(Array.Empty<OutputDevice>(), "Disconnected");
@@ -583,7 +584,8 @@ public partial class MainWindow
             // Written before closing, so the results survive even if shutdown fails.
             File.WriteAllLines(Path.Combine(directory, "result.txt"), log);
             // Exercise the real shutdown path; the result file above already
-            // holds the checks.
+            // holds the checks, and the shutdown check rewrites it once the window has closed.
+            Closed += new OutputTestLog { log = log, directory = directory, window = this }.OnClosed;
             Closed += (_, _) => Dispatcher.InvokeShutdown();
             Close();
         }

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
             Check(filtered.Output == beforeFiltered && direct.Output == beforeDirect && filtered.Route.ProgramTabId == browser.Id,
                 "Changing filter preserves both sessions and the source route");
             await filtered.StartAsync();
-            Check(filtered.Output is not null, "Output restarts with bilinear filtering");
+            Check(filtered.Output is not null, "Output restarts with CpuNearestNeighbor filtering");
             await WaitForAsync(new FilterTestState { filtered = filtered }.FilteredOutputRunningAgain);
             Check(filtered.Output!.Statistics.Error == null, "Restarted filter renders without resource errors");
             filtered.Route.Clear();

@@ -326,7 +326,7 @@ document.querySelector('button').onclick = () => {
             Check(two.Route.ProgramTabId is null && second.All(v => v == 0), "Script-closing a popup clears its audio route");
             await Task.WhenAll(destinations.Select(d => d.StopAsync()));
             Check(destinations.All(d => d.Output is null), "Audio/video destinations stop cleanly");
-            log.Add("ALL INTEGRATION CHECKS PASSED");
+            if (!log.Any(line => line.StartsWith("FAIL "))) log.Add("ALL INTEGRATION CHECKS PASSED");
         }
         catch (Exception exception) { log.Add("FAIL " + exception); }
         finally
