@@ -111,7 +111,7 @@ public sealed class PreviewOutput : IVideoOutput, IVideoOutputStopNotification
             Volatile.Write(ref stopped, 0);
             var mode = settings.Mode;
             var bitmap = new WriteableBitmap(mode.Width, mode.Height, 96, 96, PixelFormats.Bgr32, null);
-            cache = Resampling.CreateCache(settings, mode.Width, mode.Height, mode.Width * 4, AlphaMode.Opaque);
+            cache = Resampling.CreateCache(settings, mode.Width, mode.Height, mode.Width * 4);
             var presented = 0L;
             window = new Window
             {

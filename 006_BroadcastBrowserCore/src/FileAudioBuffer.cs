@@ -86,7 +86,7 @@ public sealed class FileAudioBuffer
         lock (gate)
         {
             paused = value;
-            presented = position * AudioStore.SampleRate;
+            presented = Math.Round(position * AudioStore.SampleRate);
             ++revision;
             // Every pause change resets readers to the presented point, so no output races ahead.
             foreach (var reader in readers) reader.Initialize((long)presented, revision);

@@ -10,22 +10,14 @@ public sealed class OutputTests
 {
     static readonly VideoMode Mode = NdiOutputProvider.Modes.First(mode => mode.Id == "720p30");
 
-    /// <summary>A rendered tab: one patterned frame and its audio store.</summary>
-    sealed class Tab : IBrowserSurface, IAudioBrowserSurface
+    /// <summary>Renders one patterned frame into the tab and returns its pixels.</summary>
+    static byte[] Render(CoreTab tab)
     {
-        readonly FrameStore frames = new();
-        public Tab()
-        {
-            var frame = new VideoFrame(Mode.Width, Mode.Height);
-            Pixels = Enumerable.Range(0, frame.Stride * frame.Height).Select(index => (byte)(index * 7)).ToArray();
-            Pixels.CopyTo(frame.Pixels, 0);
-            frames.Publish(frame);
-        }
-        public byte[] Pixels { get; }
-        public Guid Id { get; } = Guid.NewGuid();
-        public AudioStore Audio { get; } = new();
-        public VideoFrame? AcquireFrame() => frames.Acquire();
-        public void Dispose() { frames.Dispose(); Audio.Dispose(); }
+        var frame = new VideoFrame(Mode.Width, Mode.Height);
+        var pixels = Enumerable.Range(0, frame.Stride * frame.Height).Select(index => (byte)(index * 7)).ToArray();
+        pixels.CopyTo(frame.Pixels, 0);
+        tab.Frames.Publish(frame);
+        return pixels;
     }
 
     /// <summary>Records what NDI would send; each call takes a millisecond, as a clocked sender paces.</summary>
@@ -54,7 +46,8 @@ public sealed class OutputTests
     [Fact]
     public async Task NdiOutputSendsTheRoutedPictureAndPlanarSoundUntilStopped()
     {
-        using var tab = new Tab();
+        using var tab = new CoreTab();
+        var pixels = Render(tab);
         var route = new OutputRoute("Program");
         route.Take(tab);
         var sender = new RecordingSender();
@@ -62,7 +55,7 @@ public sealed class OutputTests
         tab.Audio.Publish(Enumerable.Repeat(new[] { 0.125f, -0.25f }, 4800).SelectMany(pair => pair).ToArray());
         output.Start(new OutputSettings(Mode, false, AlphaMode.Premultiplied), route.AcquireFrame, () => route.Scale);
         await Wait.Until(() => Volatile.Read(ref sender.Frames) >= 3 && Volatile.Read(ref sender.FirstSound) is not null);
-        Assert.Equal(tab.Pixels, sender.FirstFrame);
+        Assert.Equal(pixels, sender.FirstFrame);
         // Left fills the first half, right the second, at NDI's level of ten times the browser's.
         Assert.Equal((1.25f, -2.5f), (sender.FirstSound![0], sender.FirstSound[480]));
         Assert.Equal("NDI sender active as STUDIO (Broadcast Browser · Program) · 2 receivers connected", output.Statistics.InputStatus);
@@ -90,7 +83,8 @@ public sealed class OutputTests
         provider.Configure([new("Program", "preview:1", "720p30"), new("Studio feed", id, "720p30")]);
         var devices = provider.EnumerateDevices();
         Assert.Equal([ZenvarexOutputProvider.NewOutputId, id], devices.Select(device => device.Id));
-        using var tab = new Tab();
+        using var tab = new CoreTab();
+        var pixels = Render(tab);
         using var output = (ZenvarexOutput)provider.CreateNamed(devices[1], " Studio feed ");
         output.Start(new OutputSettings(Mode, false, AlphaMode.Premultiplied), tab.AcquireFrame!, () => ScaleMode.Fit);
         var found = TransportDiscovery.GetSources().Single(source => source.SourceId == sourceId);
@@ -100,7 +94,7 @@ public sealed class OutputTests
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await using var packets = subscription.ReadPacketsAsync(ZenvarexOutput.VideoTrackId, timeout.Token).GetAsyncEnumerator(timeout.Token);
             Assert.True(await packets.MoveNextAsync());
-            Assert.Equal(tab.Pixels, packets.Current.Payload);
+            Assert.Equal(pixels, packets.Current.Payload);
             Assert.Equal(1, output.ActiveVideoSubscriptions);
         }
         output.Stop();

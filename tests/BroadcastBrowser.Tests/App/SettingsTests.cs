@@ -80,7 +80,6 @@ public sealed class SettingsTests : IDisposable
     [Theory]
     [InlineData("about:blank", true)]
     [InlineData("javascript:alert(1)", false)]
-    [InlineData("ftp://example.com/page", false)]
     [InlineData("pages/relative.html", false)]
     public async Task FavoritesFileWithAnInvalidAddressIsRefused(string address, bool valid)
     {

@@ -141,10 +141,11 @@ public class CoreAudioTests
     public void PauseRewindsReadersToWhatWasHeard()
     {
         var buffer = new FileAudioBuffer(() => 0, new AudioStore());
-        using var file = FileTab(buffer, 1, 1.01, 1.02);
+        // 2.05 s in samples comes back as 98399.99999999999, so the pause point must be rounded, not truncated.
+        using var file = FileTab(buffer, 2.04, 2.05, 2.06);
         using var reader = new AudioRouteReader(RouteTo(file));
         Assert.False(reader.IsFilePlayback);
-        buffer.Begin(hasAudio: true, position: 1, startPaused: false);
+        buffer.Begin(hasAudio: true, position: 2.04, startPaused: false);
         buffer.SetReady();
         var version = reader.TimelineVersion;
         buffer.TryPublish(Tone(0.25f, 4800));

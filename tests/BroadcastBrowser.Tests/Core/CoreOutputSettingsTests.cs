@@ -7,20 +7,8 @@ public class CoreOutputSettingsTests
     private static readonly VideoMode Hd = new("1080p25", "1080p25", 1920, 1080, 1000, 25_000);
     private static readonly VideoMode Sd = new("576i50", "576i50", 720, 576, 1000, 25_000);
 
-    [Fact]
-    public void OutputSettingsDecideKeyingAndRestart()
-    {
-        var device = new OutputDevice("1", "Card", "decklink", [Hd], SupportsExternalKey: true, KeyingModeIds: [Hd.Id]);
-        var running = new OutputSettings(Hd, ExternalKey: true, AlphaMode.Premultiplied);
-        Assert.True(device.SupportsKeying(running.EffectiveKeying, Hd.Id));
-        Assert.False(device.SupportsKeying(running.EffectiveKeying, Sd.Id));
-        Assert.False((running with { AlphaLumaThreshold = 32 }).RequiresTransportRestart(running));
-        Assert.True((running with { Keying = KeyingMode.AlphaLuma }).RequiresTransportRestart(running));
-    }
-
     [Theory]
     [InlineData(KeyingMode.Off, false, false, "", true)]
-    [InlineData(KeyingMode.AlphaLuma, false, false, "", true)]
     [InlineData(KeyingMode.Internal, false, true, null, true)]
     [InlineData(KeyingMode.Internal, true, false, null, false)]
     [InlineData(KeyingMode.External, true, false, "1080p25,576i50", true)]

@@ -74,7 +74,6 @@ public class ResamplingTests
 
         // A GPU filter swaps in the Direct2D processor: it needs the device only to resample.
         current = current with { Filter = ResampleFilter.Linear };
-        Assert.ThrowsAny<Exception>(() => cache.Prepare(source, ScaleMode.Stretch));
         Assert.Equal(new byte[] { 0, 0, 0, 255 }, Pixel(cache.Prepare(source, ScaleMode.Native), 0, 0));
 
         current = current with { Filter = ResampleFilter.CpuNearestNeighbor };

@@ -10,7 +10,7 @@ public sealed partial class LicensingClientTests
     static string Encoded(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
-    public async Task The_offline_request_and_its_installation_come_back_from_the_store_after_a_restart()
+    public async Task TheOfflineRequestAndItsInstallationComeBackFromTheStoreAfterARestart()
     {
         var first = Path.Combine(harness.Folder, "first.json");
         var second = Path.Combine(harness.Folder, "second.json");
@@ -35,7 +35,7 @@ public sealed partial class LicensingClientTests
     [InlineData("oversized")]
     [InlineData("unknown key")]
     [InlineData("bad signature")]
-    public async Task A_malformed_or_untrusted_activation_file_is_refused(string kind)
+    public async Task AMalformedOrUntrustedActivationFileIsRefused(string kind)
     {
         using var client = harness.Start(new RefusingServer());
         var requestPath = Path.Combine(harness.Folder, "request.json");
@@ -61,7 +61,7 @@ public sealed partial class LicensingClientTests
     }
 
     [Fact]
-    public async Task Without_a_permanent_activation_there_is_no_release_to_export()
+    public async Task WithoutAPermanentActivationThereIsNoReleaseToExport()
     {
         using var client = harness.Start(new RefusingServer());
         var path = Path.Combine(harness.Folder, "release.json");
@@ -86,7 +86,7 @@ public sealed partial class LicensingClientTests
     };
 
     [Theory, MemberData(nameof(BadLeases))]
-    public void A_lease_that_does_not_verify_is_refused_and_not_taken_into_force_after_a_restart(SignedLease lease)
+    public void ALeaseThatDoesNotVerifyIsRefusedAndNotTakenIntoForceAfterARestart(SignedLease lease)
     {
         Assert.Equal("invalid_signature", Assert.Throws<SoftwareAuthException>(
             () => LeaseVerifier.Verify(lease, LicensingHarness.Options, Installation)).Code);
@@ -108,7 +108,7 @@ public sealed partial class LicensingClientTests
     };
 
     [Theory, MemberData(nameof(ForeignLicences))]
-    public void A_licence_for_another_product_mode_or_edition_is_refused(LicenseInfo? license)
+    public void ALicenceForAnotherProductModeOrEditionIsRefused(LicenseInfo? license)
     {
         var options = LicensingHarness.Options with { EditionKey = "pro" };
 

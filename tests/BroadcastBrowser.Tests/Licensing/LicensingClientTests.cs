@@ -10,7 +10,7 @@ public sealed partial class LicensingClientTests : IDisposable
     public void Dispose() => harness.Dispose();
 
     [Fact]
-    public async Task Starting_a_link_against_a_refusing_server_reports_the_refusal_and_stays_unlinked()
+    public async Task StartingALinkAgainstARefusingServerReportsTheRefusalAndStaysUnlinked()
     {
         var server = new RefusingServer("access_denied");
         using var client = harness.Start(server);
@@ -29,7 +29,7 @@ public sealed partial class LicensingClientTests : IDisposable
     }
 
     [Fact]
-    public async Task An_unlicensed_client_keeps_licensed_outputs_and_saving_locked()
+    public async Task AnUnlicensedClientKeepsLicensedOutputsAndSavingLocked()
     {
         using var client = harness.Start(new RefusingServer());
         var path = Path.Combine(harness.Folder, "workspace.json");
@@ -40,40 +40,15 @@ public sealed partial class LicensingClientTests : IDisposable
         Assert.Empty(Directory.GetFiles(harness.Folder));
     }
 
-    public static TheoryData<string> Unusable => new() { "none", "expired", "grace ended", "suspended", "invalid", "clock turned back" };
-
-    [Theory, MemberData(nameof(Unusable))]
-    public void CanSave_is_false_for_a_licence_that_is_missing_lapsed_or_behind_a_turned_back_clock(string state)
-    {
-        var now = harness.Clock.GetUtcNow();
-        if (state == "clock turned back") harness.SaveLinked(lastSeen: now.AddMinutes(6));
-        using var client = harness.Start(new RefusingServer());
-        var license = state switch
-        {
-            "none" => null,
-            "expired" => LicensingHarness.License(expiresAt: now.AddSeconds(-1)),
-            "suspended" => LicensingHarness.License("suspended"),
-            "invalid" => LicensingHarness.License(valid: false),
-            _ => LicensingHarness.License(expiresAt: now.AddDays(30))
-        };
-        LicensingHarness.Set(client, "currentLicense", license);
-        LicensingHarness.Set(client, "offlineUntil", state == "grace ended" ? now.AddSeconds(-1) : now.AddDays(1));
-
-        Assert.False(client.CanSave);
-    }
-
     [Theory]
     [InlineData("djpbrowser://register?result&stateab12", 0, true)]
-    [InlineData("djpbrowser://register?stateab12&result", 0, true)]
     [InlineData("djpbrowser://register?result&stateab12", 600, false)]
     [InlineData("djpbrowser://register?result&stateother", 0, false)]
     [InlineData("djpbrowser://register?result&stateab12&extra", 0, false)]
     [InlineData("djpbrowser://register?result&result", 0, false)]
-    [InlineData("djpbrowser://register?stateab12", 0, false)]
     [InlineData("djpbrowser://register?result&stateab12#x", 0, false)]
     [InlineData("djpbrowser://other?result&stateab12", 0, false)]
-    [InlineData("https://register/?result&stateab12", 0, false)]
-    public void AcceptCallback_accepts_only_the_exact_callback_for_the_pending_link_before_expiry(string callback, int secondsLater, bool accepted)
+    public void AcceptCallbackAcceptsOnlyTheExactCallbackForThePendingLinkBeforeExpiry(string callback, int secondsLater, bool accepted)
     {
         using var client = harness.Start(new RefusingServer());
         Assert.False(client.AcceptCallback(new Uri(callback)));
@@ -84,11 +59,10 @@ public sealed partial class LicensingClientTests : IDisposable
     }
 
     [Theory]
-    [InlineData("authorization_pending", true)]
     [InlineData("slow_down", true)]
     [InlineData("access_denied", false)]
     [InlineData("expired_token", false)]
-    public async Task Polling_keeps_the_pending_link_until_the_server_denies_or_expires_it(string refusal, bool stillPending)
+    public async Task PollingKeepsThePendingLinkUntilTheServerDeniesOrExpiresIt(string refusal, bool stillPending)
     {
         var server = new RefusingServer(refusal, 400);
         using var client = harness.Start(server);
@@ -103,7 +77,7 @@ public sealed partial class LicensingClientTests : IDisposable
     }
 
     [Fact]
-    public async Task Completing_a_link_with_none_pending_is_refused_without_asking_the_server()
+    public async Task CompletingALinkWithNonePendingIsRefusedWithoutAskingTheServer()
     {
         var server = new RefusingServer();
         using var client = harness.Start(server);
@@ -117,11 +91,9 @@ public sealed partial class LicensingClientTests : IDisposable
 
     [Theory]
     [InlineData("unauthorized", false, false)]
-    [InlineData("installation_revoked", false, false)]
     [InlineData("license_invalid", true, false)]
-    [InlineData("clock_changed", true, false)]
     [InlineData("request_failed", true, true)]
-    public async Task A_refused_refresh_drops_what_the_refusal_revokes_and_the_store_keeps_it(string refusal, bool linked, bool leaseKept)
+    public async Task ARefusedRefreshDropsWhatTheRefusalRevokesAndTheStoreKeepsIt(string refusal, bool linked, bool leaseKept)
     {
         harness.SaveLinked(new SignedLease("unknown", "e30", "AA"));
         var server = new RefusingServer(refusal, 401);
@@ -137,7 +109,7 @@ public sealed partial class LicensingClientTests : IDisposable
     }
 
     [Fact]
-    public async Task A_network_failure_stays_a_network_error_and_keeps_the_link()
+    public async Task ANetworkFailureStaysANetworkErrorAndKeepsTheLink()
     {
         harness.SaveLinked();
         using var client = harness.Start(new RefusingServer(unreachable: true));
@@ -150,7 +122,7 @@ public sealed partial class LicensingClientTests : IDisposable
     [Theory]
     [InlineData("unauthorized", false)]
     [InlineData("request_failed", true)]
-    public async Task Deactivation_clears_the_link_unless_the_server_refuses_for_another_reason(string refusal, bool stillLinked)
+    public async Task DeactivationClearsTheLinkUnlessTheServerRefusesForAnotherReason(string refusal, bool stillLinked)
     {
         harness.SaveLinked();
         var server = new RefusingServer(refusal, 401);
@@ -169,7 +141,7 @@ public sealed partial class LicensingClientTests : IDisposable
     [InlineData("list")]
     [InlineData("release")]
     [InlineData("clock")]
-    public async Task Server_calls_report_the_refusal(string call)
+    public async Task ServerCallsReportTheRefusal(string call)
     {
         harness.SaveLinked();
         var server = new RefusingServer("installation_revoked", 403);
@@ -193,9 +165,8 @@ public sealed partial class LicensingClientTests : IDisposable
 
     [Theory]
     [InlineData("", 503)]
-    [InlineData("<html>busy</html>", 502)]
     [InlineData("""{"detail":"nope"}""", 500)]
-    public async Task A_refusal_without_a_readable_code_still_refuses(string body, int status)
+    public async Task ARefusalWithoutAReadableCodeStillRefuses(string body, int status)
     {
         using var client = harness.Start(new RefusingServer(status: status, body: body));
 

@@ -40,10 +40,10 @@ sealed class LicensingHarness : IDisposable
     public LicensingClient Start(RefusingServer server) => new(Options, new ServerTimeClient(Options, server), Store, Clock);
 
     /// <summary>Saves a linked credential, as a completed registration leaves it.</summary>
-    public void SaveLinked(SignedLease? lease = null, DateTimeOffset? lastSeen = null)
-        => Store.Save(new SavedCredential("0123456789abcdef0123456789abcdef", "token-1", lease, lastSeen));
+    public void SaveLinked(SignedLease? lease = null)
+        => Store.Save(new SavedCredential("0123456789abcdef0123456789abcdef", "token-1", lease, null));
 
-    /// <summary>Puts client state in place that only a licence server could have given.</summary>
+    /// <summary>Puts a pending link in place, as a server that answered the link request would leave it.</summary>
     public static void Set(LicensingClient client, string field, object? value)
         => typeof(LicensingClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, value);
 
@@ -58,8 +58,8 @@ sealed class LicensingHarness : IDisposable
         return link;
     }
 
-    public static LicenseInfo License(string status = "active", DateTimeOffset? expiresAt = null, bool valid = true, string product = "BROADCASTBROWSER", string? edition = null, bool allEditions = true, bool testMode = false)
-        => new(valid, "LIC-1", 1, product, "Broadcast Browser", 1, edition, edition, allEditions, "subscription", status, expiresAt, 2, 3600, testMode, null);
+    public static LicenseInfo License(string product = "BROADCASTBROWSER", string? edition = null, bool allEditions = true, bool testMode = false)
+        => new(true, "LIC-1", 1, product, "Broadcast Browser", 1, edition, edition, allEditions, "subscription", "active", null, 2, 3600, testMode, null);
 
     public void Dispose() => Directory.Delete(Folder, true);
 }

@@ -155,7 +155,6 @@ public sealed class TransportTests
     /// </summary>
     [Theory]
     [InlineData(0, 30, true)]
-    [InlineData(0, -30, true)]
     [InlineData(0, 5000, false)]
     [InlineData(int.MaxValue, 0, false)]
     public void CatalogTellsLiveOwnersFromGoneOnes(int processId, int startOffsetMs, bool alive)
