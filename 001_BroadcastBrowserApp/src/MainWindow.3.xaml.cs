@@ -163,8 +163,7 @@ public partial class MainWindow : Window
             }
             var mute = new System.Windows.Controls.Primitives.ToggleButton
             {
-                Content = new TextBlock { Text = tab.AudioMuted ? "\uE74F" : "\uE767", FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 14 },
-                IsChecked = tab.AudioMuted,
+                Content = new TextBlock { FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 14 },
                 Width = 28,
                 Height = 26,
                 Padding = new Thickness(0),
@@ -172,16 +171,17 @@ public partial class MainWindow : Window
                 BorderThickness = new Thickness(0),
                 Style = (Style)FindResource("TabMuteStyle"),
                 Margin = new Thickness(4,2,0,2),
-                Background = tab.AudioMuted ? ThemeBrush("ActiveBrush") : Brushes.Transparent,
-                ToolTip = tab.AudioMuted ? "Unmute this tab on all outputs" : "Mute this tab on all outputs"
             };
+            // The icon, pressed state, background and tooltip follow the tab's mute state.
+            void ShowMuteState() { ((TextBlock)mute.Content).Text = tab.AudioMuted ? "\uE74F" : "\uE767"; mute.IsChecked = tab.AudioMuted; mute.Background = tab.AudioMuted ? ThemeBrush("ActiveBrush") : Brushes.Transparent; mute.ToolTip = tab.AudioMuted ? "Unmute this tab on all outputs" : "Mute this tab on all outputs"; }
+            ShowMuteState();
             // This ToggleButton stays pressed while muted, so keep its meaning visible
             // in assistive technology — speakers alone are ambiguous to screen readers.
             System.Windows.Automation.AutomationProperties.SetName(mute, "Mute " + ShortTitle(tab));
             // The strip is rebuilt so the icon, background and tooltip match the new mute state.
             mute.Click += (_, _) => { tab.AudioMuted = !tab.AudioMuted; BuildTabs(); Status.Text = tab.AudioMuted ? "Muted tab on every output." : "Unmuted tab on every output."; };
             // The popup's changes refresh only this button: rebuilding the strip would unload it and close the popup.
-            SourceVolumePopup.Attach(mute, tab.Audio, () => { ((TextBlock)mute.Content).Text = tab.AudioMuted ? "\uE74F" : "\uE767"; mute.IsChecked = tab.AudioMuted; mute.Background = tab.AudioMuted ? ThemeBrush("ActiveBrush") : Brushes.Transparent; mute.ToolTip = tab.AudioMuted ? "Unmute this tab on all outputs" : "Mute this tab on all outputs"; });
+            SourceVolumePopup.Attach(mute, tab.Audio, ShowMuteState);
             row.Children.Add(mute);
             var close = new Button { Content = "×", Width = 26, Height = 26, Padding = new Thickness(0), Margin = new Thickness(6,2,0,2), Background = Brushes.Transparent, ToolTip = "Close tab" };
             System.Windows.Automation.AutomationProperties.SetName(close, "Close " + ShortTitle(tab)); close.Click += (_,_) => RequestCloseTab(tab); row.Children.Add(close); var p = new Border { Child = row, Background = ThemeBrush(ReferenceEquals(tab, selected) && !showingOutputs ? "ActiveBrush" : "PanelBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(6,4,6,4), Margin = new Thickness(0,0,8,0) }; EnableTabDrop(p, tab); TabStrip.Children.Add(p);

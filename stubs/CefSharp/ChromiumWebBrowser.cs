@@ -60,8 +60,8 @@ namespace CefSharp.Wpf
 
         public void Load(string url) => Address = url;
 
-        /// <summary>As in CefSharp, throws until the browser is initialized; here no browser is ever created.</summary>
-        public IBrowser GetBrowser() => IsBrowserInitialized ? null! : throw new Exception("The browser is not initialized yet; wait for IsBrowserInitialized.");
+        /// <summary>As in CefSharp, throws until the browser is initialized; here none is ever created, so it always throws.</summary>
+        public IBrowser GetBrowser() => throw new Exception("The browser is not initialized yet; wait for IsBrowserInitialized.");
 
         public virtual void NotifyDpiChange(float newDpi) => DpiScaleFactor = newDpi;
 
