@@ -249,7 +249,7 @@ public sealed class TransportSubscription : IAsyncDisposable
                 }
             }
         }
-        catch (Exception ex) { DisconnectReason = ex; }
+        catch (Exception ex) { DisconnectReason ??= ex; }
         finally
         {
             // Clearing state under the gate makes later ReadAvailable calls return empty rather
