@@ -149,8 +149,9 @@ public sealed class FileAudioBuffer
                 // After a seek, pause or stop, a stale reader jumps to the presented point.
                 if (Revision != owner.revision) Initialize((long)owner.presented, owner.revision);
                 long media = Position;
-                // Data already overwritten produces an underrun with no frames.
-                if (Position < owner.start) return new(Revision, media, 0, true);
+                // Data already overwritten produces an underrun with no frames, and the reader
+                // rejoins at the oldest data still held.
+                if (Position < owner.start) { Position = owner.start; return new(Revision, media, 0, true); }
                 int frames = (int)Math.Min(target.Length / AudioStore.Channels, owner.end - Position);
                 float gain = owner.volume.Muted ? 0 : (float)Math.Pow(10, owner.volume.GainDb / 20);
                 PcmOperations.Read(owner.pcm, Position * AudioStore.Channels,

@@ -130,6 +130,8 @@ public class CoreAudioTests
         }
         Assert.False(buffer.TryPublish(Tone(0.25f, 24_001)));
         Assert.Equal(new FileAudioRead(buffer.Revision, 0, 0, true), slow.Read(block));
+        // The overwritten reader rejoins at the oldest data still held.
+        Assert.Equal(new FileAudioRead(buffer.Revision, 24_000, 24_000, false), slow.Read(block));
         buffer.TryPublish(Tone(0.25f, 100));
         Assert.True(fast.Read(block).Underrun);
         buffer.Complete();
