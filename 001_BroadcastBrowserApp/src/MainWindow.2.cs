@@ -77,9 +77,10 @@ namespace BroadcastBrowser.App
                 [ResampleFilter.HighQualityCubic] = "Unavailable on test GPU"
             });
             // This window starts on the GPU device with keying off and Native scaling; it is kept
-            // open for the dimming checks further down.
+            // open for the dimming checks further down. It and the check windows below are owned
+            // by this window, so closing the run after a failed check closes them too.
             var setup = new OutputSetupWindow(new[] { gpu, keyed, monitor },
-                new DestinationSettings("Display", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native), null, capabilities, null);
+                new DestinationSettings("Display", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native), null, capabilities, null) { Owner = this };
             setup.Show();
             // Save follows the license policy for the "gpu" kind, so the check holds whether or
             // not a license is present.
@@ -88,7 +89,7 @@ namespace BroadcastBrowser.App
             var preview = new OutputDevice("preview:license-check", "Software monitor", "preview", new[] { mode });
             // No existing destination is passed, so the first device, the software monitor, is
             // preselected and must be saveable without a license.
-            var previewWindow = new OutputSetupWindow(new[] { preview, gpu }, null, null, capabilities, null);
+            var previewWindow = new OutputSetupWindow(new[] { preview, gpu }, null, null, capabilities, null) { Owner = this };
             previewWindow.Show();
             var previewSave = Descendants<Button>(previewWindow).Single(b => b.IsDefault);
             if (!previewSave.IsEnabled) throw new InvalidOperationException("Software monitors must be configurable without a license.");
@@ -128,7 +129,7 @@ namespace BroadcastBrowser.App
             // and must be missing from the list, and "Output 1" being taken leads to the suggested
             // name "Output 2".
             var availableSetup = new OutputSetupWindow(new[] { gpu, keyed, monitor }, null, null, capabilities,
-                new[] { new DestinationSettings("Output 1", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native) });
+                new[] { new DestinationSettings("Output 1", gpu.Id, mode.Id, false, AlphaMode.Opaque, ScaleMode.Native) }) { Owner = this };
             availableSetup.Show();
             var newDeviceSelector = Descendants<ComboBox>(availableSetup).Single(c => c.SelectedItem is OutputDevice);
             if (newDeviceSelector.Items.Cast<OutputDevice>().Any(d => d.Id == gpu.Id) || Descendants<TextBox>(availableSetup).Single(c => AutomationProperties.GetName(c) == "Destination name").Text != "Output 2")

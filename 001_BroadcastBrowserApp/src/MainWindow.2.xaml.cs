@@ -116,9 +116,11 @@ public partial class MainWindow
             ShowSettings saved = ShowSettings.Load()!;
             foreach (Destination destination in destinations)
             {
-                // An output should be running only if its saved session was running and its device
-                // is available now. Every other combination must be stopped.
-                bool shouldRun = saved.OutputSessions?.Any(s => s.DeviceId == destination.Configuration.DeviceId && s.Running) == true && destination.Available;
+                // An output should be running only if its saved session was running, its device
+                // is available now and its saved tab, if any, still exists. Every other
+                // combination must be stopped.
+                bool shouldRun = saved.OutputSessions?.Any(s => s.DeviceId == destination.Configuration.DeviceId && s.Running
+                    && (!s.TabId.HasValue || tabs.Any(t => t.Id == s.TabId))) == true && destination.Available;
                 if ((destination.Output is not null) != shouldRun) throw new InvalidOperationException("Incorrect automatic output restoration state.");
             }
             log.Add("PASS Startup automatically restores previously running outputs and keeps stopped outputs stopped.");
@@ -127,7 +129,8 @@ public partial class MainWindow
             foreach (Destination destination in destinations)
             {
                 OutputSessionSettings? state = saved.OutputSessions?.FirstOrDefault(s => s.DeviceId == destination.Configuration.DeviceId);
-                bool expectedRunning = state?.Running == true && destination.Available;
+                bool expectedRunning = state?.Running == true && destination.Available
+                    && (!state.TabId.HasValue || tabs.Any(t => t.Id == state.TabId));
                 // The expected source is null when the saved tab id matches no current tab,
                 // because restore routes a null source in that case.
                 Guid? expectedSource = tabs.FirstOrDefault(t => t.Id == state?.TabId)?.Id;

@@ -136,8 +136,8 @@ document.querySelector('button').onclick = () => {
             host.SendMouseClickEvent(50, 50, MouseButtonType.Left, true, 1, CefEventFlags.None);
             await WaitForAsync(() => tab.Audio.SamplesPublished > 0);
             Check(tab.Audio.Error is null, "Real Chromium captures 48 kHz stereo without stream errors");
-            var firstReader = new AudioRouteReader(one.Route);
-            var secondReader = new AudioRouteReader(two.Route);
+            using var firstReader = new AudioRouteReader(one.Route);
+            using var secondReader = new AudioRouteReader(two.Route);
             // This buffer holds 480 stereo frames, which is 10 ms at 48 kHz, interleaved left and
             // right.
             var first = new float[480 * 2];

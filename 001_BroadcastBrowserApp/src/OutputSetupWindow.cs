@@ -220,6 +220,7 @@ public sealed class OutputSetupWindow : Window
         readonly ResamplingCapabilities resampling;
         readonly ComboBox filter = new() { Width = 230 };
         readonly ComboBox audio = new() { Width = 440 };
+        const string AudioHelp = "48 kHz stereo. Each tab's mute silences it on every destination. Outputs sharing a Windows device are mixed by Windows.";
         readonly DestinationSettings original;
         readonly string newZenvarexId = "zenvarex:" + Guid.NewGuid().ToString("N");
         string desiredDeviceId;
@@ -318,7 +319,7 @@ public sealed class OutputSetupWindow : Window
             // Each item's IsEnabled is bound to its Available flag, so unavailable devices are
             // shown but cannot be picked.
             audio.ItemContainerStyle.Setters.Add(new Setter(IsEnabledProperty, new System.Windows.Data.Binding("Available")));
-            audio.ToolTip = "48 kHz stereo. Each tab's mute silences it on every destination. Outputs sharing a Windows device are mixed by Windows.";
+            audio.ToolTip = AudioHelp;
             RefreshAudioDevices(configuration?.AudioDeviceId ?? "native", configuration?.AudioDeviceName);
             AutomationProperties.SetName(filter, "Resampling filter");
             foreach (var value in Enum.GetValues<ResampleFilter>())
@@ -402,8 +403,8 @@ public sealed class OutputSetupWindow : Window
                 new("embedded", zenvarex ? "ZENVAREX Transport · stereo 48 kHz" : ndi ? "Embedded NDI · stereo 48 kHz" : "Embedded SDI / HDMI (Blackmagic)", decklink || ndi || zenvarex)
             };
             // If audio discovery fails, only the built-in choices are offered and the error is
-            // shown in the tooltip.
-            try { choices.AddRange(AudioDevices.Enumerate()); }
+            // shown in the tooltip until a later discovery succeeds.
+            try { choices.AddRange(AudioDevices.Enumerate()); audio.ToolTip = AudioHelp; }
             catch (Exception ex) { audio.ToolTip = "Audio device discovery failed: " + ex.Message; }
             // A saved audio device that is no longer listed is added as a disabled entry, so the
             // saved choice survives and Single below always finds it.
