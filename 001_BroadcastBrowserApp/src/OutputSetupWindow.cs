@@ -220,7 +220,6 @@ public sealed class OutputSetupWindow : Window
         readonly ResamplingCapabilities resampling;
         readonly ComboBox filter = new() { Width = 230 };
         readonly ComboBox audio = new() { Width = 440 };
-        const string AudioHelp = "48 kHz stereo. Each tab's mute silences it on every destination. Outputs sharing a Windows device are mixed by Windows.";
         readonly DestinationSettings original;
         readonly string newZenvarexId = "zenvarex:" + Guid.NewGuid().ToString("N");
         string desiredDeviceId;
@@ -319,7 +318,6 @@ public sealed class OutputSetupWindow : Window
             // Each item's IsEnabled is bound to its Available flag, so unavailable devices are
             // shown but cannot be picked.
             audio.ItemContainerStyle.Setters.Add(new Setter(IsEnabledProperty, new System.Windows.Data.Binding("Available")));
-            audio.ToolTip = AudioHelp;
             RefreshAudioDevices(configuration?.AudioDeviceId ?? "native", configuration?.AudioDeviceName);
             AutomationProperties.SetName(filter, "Resampling filter");
             foreach (var value in Enum.GetValues<ResampleFilter>())
@@ -404,7 +402,7 @@ public sealed class OutputSetupWindow : Window
             };
             // If audio discovery fails, only the built-in choices are offered and the error is
             // shown in the tooltip until a later discovery succeeds.
-            try { choices.AddRange(AudioDevices.Enumerate()); audio.ToolTip = AudioHelp; }
+            try { choices.AddRange(AudioDevices.Enumerate()); audio.ToolTip = "48 kHz stereo. Each tab's mute silences it on every destination. Outputs sharing a Windows device are mixed by Windows."; }
             catch (Exception ex) { audio.ToolTip = "Audio device discovery failed: " + ex.Message; }
             // A saved audio device that is no longer listed is added as a disabled entry, so the
             // saved choice survives and Single below always finds it.
